@@ -40,6 +40,16 @@ internal static unsafe partial class Libc
 
 
 
+    /// <summary><c>MFD_CLOEXEC</c> als Schalter für <see cref="MemfdCreate"/>.</summary>
+    public const uint MFD_CLOEXEC = 1;
+
+
+
+    /// <summary><c>POLLIN</c>.</summary>
+    public const short PollIn = 1;
+
+
+
     /// <summary><c>O_CLOEXEC</c>.</summary>
 
     public const int OCloexec = 0x0008_0000;
@@ -287,6 +297,12 @@ internal static unsafe partial class Libc
     [LibraryImport(Bibliothek, EntryPoint = "memfd_create", SetLastError = true)]
 
     public static partial int Memfd(byte* name, uint flags);
+
+
+
+    /// <summary><c>memfd_create(2)</c> mit einem Namen als Zeichenkette; der Fehlerzustand bleibt für <see cref="Marshal.GetLastPInvokeError"/>.</summary>
+    [LibraryImport(Bibliothek, EntryPoint = "memfd_create", SetLastError = true, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial int MemfdCreate(string name, uint flags);
 
 
 

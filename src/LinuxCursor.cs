@@ -1,6 +1,5 @@
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Media;
-using Wellavik.UI.Themes;
 namespace Wellavik.UI.Hosts.Linux;
 /// <summary>Rechnet die theme-unabhängigen Cursor-Bausteine um: die Namenspaare (GNOME voran) und die X11-<i>cursorfont</i>-Glyphe, plus die Bild→Puffer-Übertragung.</summary>
 internal static class LinuxCursor
@@ -10,7 +9,7 @@ internal static class LinuxCursor
     /// <summary>Plattform-Art → X-<i>cursorfont</i>-Glyphe; <c>-1</c> für <see cref="CursorArt.Verborgen"/> (kein Laden, der Puffer bleibt leer).</summary>
     public static int Glyphe(CursorArt art) => art switch
     {
-        CursorArt.Standard => XcSonst, CursorArt.Text => XcText, CursorArt.Zeiger => XcHand, CursorArt.Warten => XcUhr,
+        CursorArt.Pfeil => XcSonst, CursorArt.Text => XcText, CursorArt.Zeiger => XcHand, CursorArt.Warten => XcUhr,
         CursorArt.Fortschritt => XcUhr, CursorArt.Fadenkreuz => XcKreuz, CursorArt.Hilfe => XcFrage, CursorArt.NichtErlaubt => XcVerboten,
         CursorArt.Gehen => XcBewegen, CursorArt.NordSued => XcPfeilHoch, CursorArt.OstWest => XcPfeilLinks,
         CursorArt.NordostSuedwest => XcDiagonaleOstwest, CursorArt.NordwestSuedost => XcDiagonaleNordwest,

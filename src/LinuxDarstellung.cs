@@ -1,17 +1,6 @@
 using System.Globalization;
 using Wellavik.UI.Media;
-using Wellavik.UI.Themes;
 namespace Wellavik.UI.Hosts.Linux;
-/// <summary>Das über die Farbumgebung gewählte Bedienteil.</summary>
-internal enum LinuxDesktop
-{
-    /// <summary>GNOME, GTK.</summary>
-    Gnome,
-    /// <summary>KDE, Qt.</summary>
-    Kde,
-    /// <summary>Unbestimmbar oder ein anderes Bedienteil.</summary>
-    Unbekannt,
-}
 /// <summary>Die Darstellungssicht der Linux-Ausprägung: Farben, Schrift und Bewegung zu einer von <c>gsettings</c>/Ini-Werten gelesenen Eingabe, ohne einen Strang dafür zu binden.</summary>
 internal static class LinuxDarstellung
 {

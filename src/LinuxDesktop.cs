@@ -7,6 +7,8 @@ internal enum LinuxDesktop : byte
     /// Zero means no known desktop was detected.
     /// </summary>
     Unbekannt = 0,
+    /// <summary>GNOME, GTK.</summary>
     Gnome = 1,
+    /// <summary>KDE, Qt.</summary>
     Kde = 2,
 }

@@ -59,7 +59,7 @@ public sealed class LinuxHost : IWellavikHost, IFensterHost, IDisposable
         _dispatcher ??= Dispatcher.Aktuell;
         Verbinde();
         // Ändert sich die Größe eines Fensters, prüft das Abo die Darstellung erneut.
-        var fenster = _wayland != null ? _wayland.ErzeugeFenster(optionen) : _x11!.ErzeugeFenster(optionen);
+        IHostWindow fenster = _wayland != null ? _wayland.ErzeugeFenster(optionen) : _x11!.ErzeugeFenster(optionen);
         // Resizing can coincide with scale or monitor changes, so a resize triggers a fresh
         // appearance check.
         fenster.Geaendert += a => { if (a.Art == FensterAenderungsArt.Groesse) Abo.Pruefe(); };

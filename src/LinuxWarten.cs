@@ -1,5 +1,3 @@
-using Wellavik.UI.Hosts.Common;
-
 using System;
 
 using System.Runtime.InteropServices;

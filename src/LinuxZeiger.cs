@@ -31,7 +31,7 @@ internal static class LinuxZeiger
 
 	public static ZeigerTasten TasteAusEvdev(uint code) => code switch
 	{
-		0x110 => ZeigerTasten.Links, // BTN_LEFT
+		0x110 => ZeigerTasten.Primaer, // BTN_LEFT
 		0x111 => ZeigerTasten.Rechts, // BTN_RIGHT
 		0x112 => ZeigerTasten.Mitte, // BTN_MIDDLE
 		0x113 or 0x116 => ZeigerTasten.Seite1, // BTN_SIDE / BTN_BACK
@@ -41,7 +41,7 @@ internal static class LinuxZeiger
 
 	public static ZeigerTasten TasteAusX11(uint knopf) => knopf switch
 	{
-		1 => ZeigerTasten.Links,
+		1 => ZeigerTasten.Primaer,
 		2 => ZeigerTasten.Mitte,
 		3 => ZeigerTasten.Rechts,
 		8 => ZeigerTasten.Seite1,
@@ -95,7 +95,7 @@ internal static class LinuxZeiger
 	public static ZeigerTasten TastenNachX11(uint zustand, uint knopf, bool gedrueckt)
 	{
 		var tasten = ZeigerTasten.Keine;
-		if ((zustand & Button1Mask) != 0) tasten |= ZeigerTasten.Links;
+		if ((zustand & Button1Mask) != 0) tasten |= ZeigerTasten.Primaer;
 		if ((zustand & Button2Mask) != 0) tasten |= ZeigerTasten.Mitte;
 		if ((zustand & Button3Mask) != 0) tasten |= ZeigerTasten.Rechts;
 		var sonder = TasteAusX11(knopf);

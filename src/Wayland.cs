@@ -56,6 +56,13 @@ internal static partial class Wayland
 
 
 
+    /// <summary>Verbindet mit dem Compositor; <see langword="null"/> nimmt <c>$WAYLAND_DISPLAY</c>, 0 heißt: keiner erreichbar.</summary>
+    [LibraryImport(Client, EntryPoint = "wl_display_connect", StringMarshalling = StringMarshalling.Utf8)]
+
+    public static partial nint DisplayConnect(string? name);
+
+
+
     [LibraryImport(Client, EntryPoint = "wl_display_disconnect")]
 
     public static partial void DisplayDisconnect(nint display);
@@ -154,6 +161,20 @@ internal static partial class Wayland
 
 
 
+    /// <summary>Lädt ein Zeigerthema; <see langword="null"/> nimmt das Standardthema.</summary>
+    [LibraryImport(Cursor, EntryPoint = "wl_cursor_theme_load", StringMarshalling = StringMarshalling.Utf8)]
+
+    public static partial nint CursorThemeLoad(string? name, int groesse, nint shm);
+
+
+
+    /// <summary>Der Zeiger des Themas zum Namen; <see langword="null"/>, wenn es ihn nicht hat.</summary>
+    [LibraryImport(Cursor, EntryPoint = "wl_cursor_theme_get_cursor", StringMarshalling = StringMarshalling.Utf8)]
+
+    public static unsafe partial WlCursor* CursorThemeGetCursor(nint thema, string name);
+
+
+
     [LibraryImport(Cursor, EntryPoint = "wl_cursor_theme_destroy")]
 
     public static partial void CursorThemeDestroy(nint thema);
@@ -163,6 +184,31 @@ internal static partial class Wayland
     [LibraryImport(Cursor, EntryPoint = "wl_cursor_image_get_buffer")]
 
     public static unsafe partial nint CursorImageGetBuffer(WlCursorImage* bild);
+
+
+
+    /// <summary>Schickt eine Anfrage; mit einer Schnittstelle entsteht dabei ein neuer Proxy, der zurückkommt (sonst 0).</summary>
+
+    ///
+    /// <param name="version">Die Version des neuen Proxys; 0 nimmt die des sendenden.</param>
+
+    public static unsafe nint Sende(nint proxy, uint opcode, WlInterface* schnittstelle, ReadOnlySpan<WlArg> argumente, uint flags = 0, uint version = 0)
+
+    {
+
+        // libwayland writes the new proxy into the new_id slot, so the arguments go through a
+        // writable copy.
+        Span<WlArg> kopie = stackalloc WlArg[argumente.Length];
+
+        argumente.CopyTo(kopie);
+
+        if (schnittstelle != null && version == 0)
+            version = ProxyGetVersion(proxy);
+
+        fixed (WlArg* a = kopie)
+            return ProxyMarshalArrayFlags(proxy, opcode, schnittstelle, version, flags, a);
+
+    }
 
 
 

@@ -401,7 +401,7 @@ internal static class WaylandRueckrufe
     [UnmanagedCallersOnly]
     private static void BeruehrungAb(nint d, nint p, uint serie, uint zeit, nint flaeche, int id, int x, int y)
     {
-        try { V(d)?.Beruehrung(EingabeArt.BeruehrungAb, flaeche, id, LinuxZeiger.AusFixed(x), LinuxZeiger.AusFixed(y)); }
+        try { V(d)?.Beruehrung(EingabeArt.Zeigergedrueckt, flaeche, id, LinuxZeiger.AusFixed(x), LinuxZeiger.AusFixed(y)); }
         catch (Exception ausnahme) { Ausnahmefalle.Merke(ausnahme); }
     }
 
@@ -410,7 +410,7 @@ internal static class WaylandRueckrufe
     {
         // The up event carries neither a surface nor a position, so 0 and NaN are passed. The
         // receiver has to find the touch point by its id.
-        try { V(d)?.Beruehrung(EingabeArt.BeruehrungAuf, 0, id, double.NaN, double.NaN); }
+        try { V(d)?.Beruehrung(EingabeArt.Zeigerlosgelassen, 0, id, double.NaN, double.NaN); }
         catch (Exception ausnahme) { Ausnahmefalle.Merke(ausnahme); }
     }
 
@@ -419,7 +419,7 @@ internal static class WaylandRueckrufe
     {
         // Motion also has no surface, so the surface is taken from the earlier down event with the
         // same id.
-        try { V(d)?.Beruehrung(EingabeArt.BeruehrungBewegt, 0, id, LinuxZeiger.AusFixed(x), LinuxZeiger.AusFixed(y)); }
+        try { V(d)?.Beruehrung(EingabeArt.Zeigerbewegt, 0, id, LinuxZeiger.AusFixed(x), LinuxZeiger.AusFixed(y)); }
         catch (Exception ausnahme) { Ausnahmefalle.Merke(ausnahme); }
     }
 

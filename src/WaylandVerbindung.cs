@@ -254,6 +254,39 @@ internal sealed partial class WaylandVerbindung : ISchleifenQuelle, IDisposable
     return _zeigerBilder[cursor] = p;
   }
 
+  /// <summary>Zeigt den Zeiger über dem Fenster: keinen, ein eigenes Bild oder das Themenbild zur Art.</summary>
+  private unsafe void ZeigeZeiger(Cursor cursor)
+  {
+    if (_zeiger == 0) { return; }
+    if (cursor.Art == CursorArt.Verborgen && cursor.Bild is null)
+    {
+      WlArg[] ohne = [WlArg.UInt(_zeigerSerie), WlArg.Zeiger(0), WlArg.Int(0), WlArg.Int(0)];
+      Wayland.Sende(_zeiger, 0, null, ohne); Wayland.DisplayFlush(_display);
+      return;
+    }
+    nint puffer; int hx, hy;
+    if (cursor.Bild is { } bild)
+    {
+      if (ZeigerPuffer(cursor, bild) is not { } p) { return; }
+      puffer = p.Proxy; hx = cursor.HotspotX; hy = cursor.HotspotY; _angehaengt = p;
+    }
+    else
+    {
+      WlCursorImage* b = ThemaBild(cursor.Art);
+      if (b is null) { return; }
+      puffer = Wayland.CursorImageGetBuffer(b); hx = (int)(*b).HotspotX; hy = (int)(*b).HotspotY; _angehaengt = null;
+    }
+    // attach, damage_buffer, commit; then set_cursor with the enter serial.
+    WlArg[] anhaengen = [WlArg.Zeiger(puffer), WlArg.Int(0), WlArg.Int(0)];
+    Wayland.Sende(_cursorFlaeche, 1, null, anhaengen);
+    WlArg[] schaden = [WlArg.Int(0), WlArg.Int(0), WlArg.Int(int.MaxValue), WlArg.Int(int.MaxValue)];
+    Wayland.Sende(_cursorFlaeche, 9, null, schaden);
+    Wayland.Sende(_cursorFlaeche, 6, null, default);
+    WlArg[] setzen = [WlArg.UInt(_zeigerSerie), WlArg.Zeiger(_cursorFlaeche), WlArg.Int(hx), WlArg.Int(hy)];
+    Wayland.Sende(_zeiger, 0, null, setzen);
+    Wayland.DisplayFlush(_display);
+  }
+
   public WaylandFenster ErzeugeFenster(FensterOptionen optionen)
   {
     WaylandFenster f = new(this, optionen);
@@ -369,8 +402,8 @@ internal sealed partial class WaylandVerbindung : ISchleifenQuelle, IDisposable
 
   public void ZeigerBetreten(uint serie, nint flaeche, double x, double y)
   {
-    // The enter serial is kept apart from LetzteSerie because starting a drag (ZieheHinaus) needs
-    // a pointer serial.
+    // The enter serial is kept apart from LetzteSerie because set_cursor needs the serial of the
+    // pointer enter, while starting a drag (ZieheHinaus) needs that of the button press.
     LetzteSerie = _zeigerSerie = serie;
     _zeigerFenster = _fenster.GetValueOrDefault(flaeche);
     ZeigeZeiger(_zeigerFenster?.Zeiger ?? Cursors.Arrow); ZeigerBewegt(x, y);
@@ -526,7 +559,7 @@ internal sealed partial class WaylandVerbindung : ISchleifenQuelle, IDisposable
   public void TastaturVerlassen()
   {
     // Leaving the keyboard clears the modifiers, so no held modifier sticks to the next window.
-    Wiederholung.Stoppe(); _tastaturFenster = null; _mod = ModifierKeys.None;
+    Wiederholung.Stoppe(); _tastaturFenster = null; _mod = ModifierKeys.Keine;
   }
   public void TastaturModifikatoren(uint gedrueckt, uint verriegelt, uint gesperrt, uint gruppe)
   {
@@ -562,7 +595,7 @@ internal sealed partial class WaylandVerbindung : ISchleifenQuelle, IDisposable
     f.Gib(EingabeEreignis.Taste(gedrueckt, LinuxTasten.Taste(sym, code), _mod, wiederholung, jetzt));
     // No text is produced on release, without a keymap, or while Alt, Control or the Windows key
     // is held, so shortcuts do not type.
-    if (!gedrueckt || _xkbZustand == 0 || (_mod & (ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Windows)) != 0) { return; }
+    if (!gedrueckt || _xkbZustand == 0 || (_mod & (ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Logo)) != 0) { return; }
     string text = TextZurTaste(xkb, sym);
     if (text.Length > 0) { f.Folge.Uebernimm(text, jetzt, _mod); }
   }
@@ -801,6 +834,19 @@ internal sealed partial class WaylandVerbindung : ISchleifenQuelle, IDisposable
     BeendeZiehenAngebot();
   }
 
+  /// <summary>Die Ablage: an das Fenster; hat es eine Wirkung ausgeführt, wird das Angebot abgeschlossen (finish), dann freigegeben.</summary>
+  public unsafe void ZiehenAbgelegt()
+  {
+    if (_ziehFenster is { } f)
+    {
+      f.Gib(EingabeEreignis.Ablage(EingabeArt.Ablegen, _ziehLage, _ziehDaten, Erlaubt(), _mod, Libc.Jetzt));
+      if ((f.Ablageziel?.AblageErgebnis ?? DragDropEffects.None) != DragDropEffects.None
+          && Wayland.ProxyGetVersion(_ziehAngebot) >= 3)
+      { Wayland.Sende(_ziehAngebot, 3, null, default); }
+    }
+    BeendeZiehenAngebot();
+  }
+
   private DragDropEffects Erlaubt()
     => _angebotAktionen.TryGetValue(_ziehAngebot, out uint a)
       ? WaylandZiehen.Wirkungen(a) : DragDropEffects.Copy;
@@ -890,7 +936,7 @@ internal sealed partial class WaylandVerbindung : ISchleifenQuelle, IDisposable
     }
     WlArg[] wirkung = [WlArg.UInt(WaylandZiehen.Aktionen(erlaubt))];
     Wayland.Sende(quelle, 2, null, wirkung);
-    WlArg[] start = [WlArg.Zeiger(quelle), WlArg.Zeiger(f.Flaeche), WlArg.Zeiger(0), WlArg.UInt(_zeigerSerie)];
+    WlArg[] start = [WlArg.Zeiger(quelle), WlArg.Zeiger(f.Flaeche), WlArg.Zeiger(0), WlArg.UInt(LetzteSerie)];
     Wayland.Sende(_datengeraet, 0, null, start);
     Wayland.DisplayFlush(_display);
     // Continuations run asynchronously, so awaiting code does not run inside a Wayland callback.

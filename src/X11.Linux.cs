@@ -1,11 +1,7 @@
 using System.Runtime.InteropServices;
 
-using Wellavik.UI.Base;
 using Wellavik.UI.Controls;
-using Wellavik.UI.Engine;
-using Wellavik.UI.Graphics;
 using Wellavik.UI.Hosts;
-using Wellavik.UI.Input;
 using Wellavik.UI.Raster;
 
 namespace Wellavik.UI.Hosts.Linux;
@@ -332,14 +328,14 @@ internal static class X11Zustand
 		{
 			// Iconified wins over everything else, even when fullscreen or maximized atoms are
 			// still present.
-			if (a == verborgen) return WindowState.Iconified;
+			if (a == verborgen) return WindowState.Minimized;
 			if (a == vollbild) voll = true;
 			if (a == maxSenkrecht) senkrecht = true;
 			if (a == maxWaagrecht) waagrecht = true;
 		}
 		// Fullscreen wins over maximized. Only one maximized axis counts as normal size; for
-		// example, vertical alone gives Normalgroesse.
-		return voll ? WindowState.Fullscreen : (senkrecht && waagrecht ? WindowState.Maximized : WindowState.Normalgroesse);
+		// example, vertical alone gives Normal.
+		return voll ? WindowState.Fullscreen : (senkrecht && waagrecht ? WindowState.Maximized : WindowState.Normal);
 	}
 
 	/// <summary>
@@ -350,7 +346,7 @@ internal static class X11Zustand
 	{
 		WindowState.Fullscreen => [(1, true)],
 		WindowState.Maximized => [(0, true), (1, false)],
-		WindowState.Normalgroesse => [(0, true), (0, false)],
+		WindowState.Normal => [(0, true), (0, false)],
 		_ => [],
 	};
 }

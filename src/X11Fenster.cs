@@ -142,8 +142,8 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         X11.MapWindow(_display, Fenster);
         _sichtbar = true;
         _angefordert = true;
-        if (_gewuenscht is WindowState.Vollbild or WindowState.Maximiert) SendeZustand(_gewuenscht);
-        else if (_gewuenscht == WindowState.Minimiert) X11.IconifyWindow(_display, Fenster, _v.Bildschirm);
+        if (_gewuenscht is WindowState.Fullscreen or WindowState.Maximized) SendeZustand(_gewuenscht);
+        else if (_gewuenscht == WindowState.Minimized) X11.IconifyWindow(_display, Fenster, _v.Bildschirm);
     }
 
     /// <inheritdoc />
@@ -291,6 +291,81 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         _shmBild = false;
     }
 
+    /// <summary>Verarbeitet ein Ereignis, das die Verbindung diesem Fenster zustellt.</summary>
+    internal unsafe void Verarbeite(XEreignis* e, long jetzt)
+    {
+        switch (e->Typ)
+        {
+            case XK.KeyPress or XK.KeyRelease:
+                Taste(&e->Taste, e->Typ == XK.KeyPress, jetzt);
+                break;
+            case XK.ButtonPress or XK.ButtonRelease:
+                // Das Loslassen beendet eine Fahrt hinaus; gemeldet wird der Knopf trotzdem.
+                if (e->Typ == XK.ButtonRelease && _hinaus is { } los) LasseLos(los, e->Taste.Zeit);
+                Knopf(&e->Taste, e->Typ == XK.ButtonPress, jetzt);
+                break;
+            case XK.MotionNotify:
+                _zeiger = Plattformmass.InEinheiten(e->Bewegung.X, e->Bewegung.Y, Skalierung);
+                Gib(EingabeEreignis.Zeiger(EingabeArt.Zeigerbewegt, 1, ZeigerArt.Gebunden, _zeiger, _tasten,
+                    ZeigerTasten.Keine, LinuxZeiger.ModifikatorenAusX11(e->Bewegung.Zustand), jetzt,
+                    _tasten == ZeigerTasten.Keine ? 0f : 0.5f));
+                if (_hinaus is { } h) Bewege(h, e->Bewegung.XWurzel, e->Bewegung.YWurzel, e->Bewegung.Zeit);
+                break;
+            case XK.LeaveNotify:
+                Gib(EingabeEreignis.Zeiger(EingabeArt.Zeigerverloren, 1, ZeigerArt.Gebunden, _zeiger, _tasten,
+                    ZeigerTasten.Keine, LinuxZeiger.ModifikatorenAusX11(e->Grenze.Zustand), jetzt, 0f));
+                break;
+            case XK.FocusIn:
+                Melde(FensterAenderungsArt.Fokus);
+                break;
+            case XK.FocusOut:
+                // Was beim Fokusverlust gehalten war, zählt beim nächsten Drücken nicht als Wiederholung.
+                Array.Clear(_gedrueckt);
+                Melde(FensterAenderungsArt.KeinFokus);
+                break;
+            case XK.Expose:
+                // Erst das letzte Stück einer Folge zeichnet, und zwar das ganze letzte Bild.
+                if (e->Freigelegt.Anzahl == 0 && _letzte is { } flaeche) ZeigeBereiche([flaeche.Gesamt], flaeche);
+                break;
+            case XK.ConfigureNotify:
+                if (e->Konfiguration.Breite != _pixelB || e->Konfiguration.Hoehe != _pixelH)
+                {
+                    (_pixelB, _pixelH) = (e->Konfiguration.Breite, e->Konfiguration.Hoehe);
+                    Groesse = new Size(_pixelB / Skalierung, _pixelH / Skalierung);
+                    Melde(FensterAenderungsArt.Groesse);
+                }
+                _angefordert = true;
+                PruefeLage();
+                break;
+            case XK.PropertyNotify:
+                if (e->Eigenschaft.Atom == _v.NetWmState) LiesZustand();
+                break;
+            case X11.ClientMessage:
+            {
+                var n = &e->Nachricht;
+                if (n->NachrichtenTyp == _v.WmProtokolle && (nuint)n->L0 == _v.WmLoeschen) FrageSchliessen();
+                else if (n->NachrichtenTyp == _v.Xdnd.Status && _hinaus is { } s)
+                {
+                    (_, s.Annimmt, s.Aktion) = Xdnd.LiesStatus(n->L0, n->L1, n->L4);
+                    s.WartetAufStatus = false;
+                    // Die zurückgehaltene Lage geht jetzt hinaus.
+                    if (s.Offen is { } o) { s.Offen = null; Bewege(s, o.X, o.Y, o.Zeit); }
+                }
+                else VerarbeiteXdnd(n, jetzt);
+                break;
+            }
+            case X11.SelectionRequest:
+                if (_hinaus is { } fahrt) BeantworteXdndAnfrage(&e->AuswahlAnfrage, fahrt);
+                break;
+            case X11.DestroyNotify:
+                // Ein fremd zerstörtes Fenster gilt als geschlossen.
+                _geschlossen = true;
+                _v.Entferne(this);
+                Melde(FensterAenderungsArt.Geschlossen);
+                break;
+        }
+    }
+
     private unsafe void Taste(XTastenEreignis* t, bool gedrueckt, long jetzt)
     {
         // X key codes start at 8, so 8 maps to hardware code 0; smaller codes are clamped to 0.
@@ -304,7 +379,7 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         Gib(EingabeEreignis.Taste(gedrueckt, LinuxTasten.Taste(ks, hardware), mod, wiederholt, jetzt));
 
         // Texteingabe nur beim Drücken und ohne Steuerung, Alt oder Mod.
-        if (!gedrueckt || (mod & (ModifierKeys.Steuerung | ModifierKeys.Alt | ModifierKeys.Mod)) != 0)
+        if (!gedrueckt || (mod & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Logo)) != 0)
             return;
 
         int Schreibe(Span<byte> puffer, out bool ueberlauf)
@@ -345,9 +420,9 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         // Buttons with no mapping are dropped silently.
         if (taste == 0) return;
         _tasten = LinuxZeiger.TastenNachX11(k->Zustand, k->Code, gedrueckt);
-        Gib(EingabeEreignis.Zeiger(gedrueckt ? EingabeArt.Druck : EingabeArt.Loslassen,
-            1, ZeigerArt.Maus, _zeiger, _tasten, taste, mod, jetzt,
-            _tasten == ZeigerTasten.None ? 0f : 0.5f));
+        Gib(EingabeEreignis.Zeiger(gedrueckt ? EingabeArt.Zeigergedrueckt : EingabeArt.Zeigerlosgelassen,
+            1, ZeigerArt.Gebunden, _zeiger, _tasten, taste, mod, jetzt,
+            _tasten == ZeigerTasten.Keine ? 0f : 0.5f));
     }
 
     /// <summary>Liest den Zustand, in den der Fenster-Verwalter das Fenster gerade gelegt hat.</summary>
@@ -378,10 +453,10 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         _zustand = neu;
         Melde(neu switch
         {
-            WindowState.Vollbild => FensterAenderungsArt.Vollbild,
-            WindowState.Minimiert => FensterAenderungsArt.Minimiert,
-            WindowState.Maximiert => FensterAenderungsArt.Maximiert,
-            _ => FensterAenderungsArt.Wiederhergestellt,
+            WindowState.Fullscreen => FensterAenderungsArt.Vollbild,
+            WindowState.Minimized => FensterAenderungsArt.Minimiert,
+            WindowState.Maximized => FensterAenderungsArt.Maximiert,
+            _ => FensterAenderungsArt.Normal,
         });
     }
 
@@ -439,12 +514,17 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
     {
         PruefeThread();
         // Values above Vollbild are not states this host can send, so they are ignored.
-        if (_geschlossen || zustand > WindowState.Vollbild) return;
+        if (_geschlossen || zustand > WindowState.Fullscreen) return;
         _gewuenscht = zustand;
         // While hidden, only the wish is stored; Zeige sends it once the window is mapped.
         if (!_sichtbar) return;
-        if (zustand == WindowState.Minimiert) X11.IconifyWindow(_display, Fenster, _v.Bildschirm);
-        else SendeZustand(zustand);
+        if (zustand == WindowState.Minimized) X11.IconifyWindow(_display, Fenster, _v.Bildschirm);
+        else
+        {
+            // Aus dem Symbol holt erst das erneute Abbilden das Fenster zurück (ICCCM 4.1.4).
+            if (_zustand == WindowState.Minimized) X11.MapWindow(_display, Fenster);
+            SendeZustand(zustand);
+        }
     }
 
     /// <summary>Bittet den Verwalter über _NET_WM_STATE um den Zustand.</summary>
@@ -664,7 +744,7 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         X11.Flush(_display);
         var fertig = new TaskCompletionSource<DragDropEffects>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Only copy, move and link are kept from the allowed effects; other bits are dropped.
-        _hinaus = new Hinaus(daten, erlaubt & (DragDropEffects.Kopie | DragDropEffects.Verschieben | DragDropEffects.Verknuepfen), typen, fertig);
+        _hinaus = new Hinaus(daten, erlaubt & (DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link), typen, fertig);
         return fertig.Task;
     }
 
@@ -696,8 +776,8 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
 
     /// <summary>Die vorgeschlagene Wirkung: Verschieben, wenn erlaubt, sonst Kopieren, sonst das Erlaubte.</summary>
     private static DragDropEffects VorgeschlageneWirkung(Hinaus h) =>
-        (h.Erlaubt & DragDropEffects.Verschieben) != 0 ? DragDropEffects.Verschieben
-        : (h.Erlaubt & DragDropEffects.Kopie) != 0 ? DragDropEffects.Kopie
+        (h.Erlaubt & DragDropEffects.Move) != 0 ? DragDropEffects.Move
+        : (h.Erlaubt & DragDropEffects.Copy) != 0 ? DragDropEffects.Copy
         : h.Erlaubt;
 
     private unsafe void LasseLos(Hinaus h, nuint zeit)
@@ -705,8 +785,8 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         var xdnd = _v.Xdnd;
         if (h.Ziel == 0 || !h.Annimmt)
         {
-            // A drop with no target, or on a target that refused, ends as Keine and sends Leave.
-            Beende(h, DragDropEffects.Keine, verlassen: true);
+            // A drop with no target, or on a target that refused, ends as None and sends Leave.
+            Beende(h, DragDropEffects.None, verlassen: true);
             return;
         }
         SendeXdnd(h.Ziel, xdnd.Drop, (nint)Fenster, 0, (nint)zeit);
@@ -854,7 +934,7 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
             var (_, x, y, zeit, aktion) = Xdnd.LiesPosition(n->L0, n->L2, n->L3, n->L4);
             // The data is fetched once, on the first Position, with that event's time stamp.
             _xdndDaten ??= HoleXdndDaten(zeit); // einmal je Fahrt
-            var erlaubt = MeldeXdnd(EingabeArt.ZiehenUeber, x, y, Xdnd.Erlaubt(xdnd, aktion), jetzt);
+            var erlaubt = MeldeXdnd(EingabeArt.Ablageziehen, x, y, Xdnd.Erlaubt(xdnd, aktion), jetzt);
             _xdndLetzte = erlaubt;
             var (s0, s1, s2, s3, s4) = Xdnd.Status(Fenster, erlaubt != 0, Xdnd.Aktion(xdnd, erlaubt));
             SendeXdnd(_xdndQuelle, xdnd.Status, s0, s1, s2, s3, s4);
@@ -863,7 +943,7 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         if (n->NachrichtenTyp == xdnd.Leave)
         {
             if (_xdndGemeldet)
-                Gib(EingabeEreignis.Ablage(EingabeArt.ZiehenRaus, _zeiger, null, DragDropEffects.Keine, ModifierKeys.Keine, jetzt));
+                Gib(EingabeEreignis.Ablage(EingabeArt.Ablageverlassen, _zeiger, null, DragDropEffects.None, ModifierKeys.Keine, jetzt));
             _xdndQuelle = 0;
             return true;
         }
@@ -873,12 +953,12 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
             // Time for the drop comes from data.l[2]; it is used only if no Position fetched the
             // data earlier.
             _xdndDaten ??= HoleXdndDaten(unchecked((nuint)n->L2));
-            var wirkung = DragDropEffects.Keine;
+            var wirkung = DragDropEffects.None;
             if (_xdndGemeldet)
             {
                 Gib(EingabeEreignis.Ablage(EingabeArt.Ablegen, _zeiger, _xdndDaten,
                     Xdnd.Erlaubt(xdnd, Xdnd.Aktion(xdnd, _xdndLetzte)), ModifierKeys.Keine, jetzt));
-                wirkung = _ablageziel?.AblageErgebnis ?? DragDropEffects.Keine;
+                wirkung = _ablageziel?.AblageErgebnis ?? DragDropEffects.None;
             }
             _xdndQuelle = 0;
             // Finished is new in version 2, so older sources are not sent it.
@@ -900,7 +980,7 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         // The data goes only with the first event of a drag; later ones pass null.
         Gib(EingabeEreignis.Ablage(art, _zeiger, _xdndGemeldet ? null : _xdndDaten, erlaubt, ModifierKeys.Keine, jetzt));
         _xdndGemeldet = true;
-        return (_ablageziel?.AblageWirkung ?? DragDropEffects.Keine) & erlaubt;
+        return (_ablageziel?.AblageWirkung ?? DragDropEffects.None) & erlaubt;
     }
 
     /// <summary>Liest die XdndTypeList der Quelle, höchstens 256 Einträge.</summary>

@@ -1,9 +1,5 @@
-using Wellavik.UI.Base;
 using Wellavik.UI.Controls;
-using Wellavik.UI.Engine;
-using Wellavik.UI.Graphics;
 using Wellavik.UI.Hosts;
-using Wellavik.UI.Input;
 using Wellavik.UI.Raster;
 
 namespace Wellavik.UI.Hosts.Linux;

@@ -173,6 +173,17 @@ internal sealed unsafe partial class X11Verbindung : ISchleifenQuelle, IDisposab
         }
     }
 
+    /// <summary>Setzt die eigenen Fehlerbehandler, sobald die erste Verbindung geoeffnet wird, und merkt sich die alten.</summary>
+    private static void InstalliereBehandler()
+    {
+        lock (Sperre)
+        {
+            if (_offen++ > 0) return;
+            _alterFehlerbehandler = X11.SetErrorHandlerZeiger((nint)(delegate* unmanaged<nint, nint, int>)&Fehlerbehandler);
+            _alterIoBehandler = X11.SetIOErrorHandlerZeiger((nint)(delegate* unmanaged<nint, int>)&IoFehlerbehandler);
+        }
+    }
+
     /// <summary>Stellt die alten Fehlerbehandler wieder her, sobald die letzte Verbindung geschlossen ist.</summary>
     private static void EntferneBehandler()
     {
@@ -285,6 +296,54 @@ internal sealed unsafe partial class X11Verbindung : ISchleifenQuelle, IDisposab
         foreach (X11Fenster fenster in _faellig)
             fenster.Takt(jetzt);
         _faellig.Clear();
+    }
+
+    /// <summary>
+    ///     Gibt ein Ereignis an sein Fenster; die Auswahl des Hilfsfensters beantwortet die Verbindung
+    ///     selbst: eine Anfrage mit dem eigenen Text, ein Verlust loescht ihn.
+    /// </summary>
+    private void Verteile(XEreignis* e)
+    {
+        // Bei SelectionRequest steht an dieser Stelle der Besitzer.
+        if (e->Irgendein.Fenster == _hilfsfenster)
+        {
+            if (e->Typ == X11.SelectionRequest && e->AuswahlAnfrage.Auswahl == _clipboard) BeantworteAuswahl(&e->AuswahlAnfrage);
+            else if (e->Typ == XK.SelectionClear) _eigenerText = null;
+            return;
+        }
+        if (_fenster.TryGetValue(e->Irgendein.Fenster, out X11Fenster? fenster)) fenster.Verarbeite(e, Libc.Jetzt);
+    }
+
+    /// <summary>Antwortet auf eine CLIPBOARD-Anfrage: die Zielliste oder der eigene Text in UTF-8, sonst eine Absage (Eigenschaft 0).</summary>
+    private void BeantworteAuswahl(XAuswahlAnfrage* anfrage)
+    {
+        XEreignis n = default;
+        n.Auswahl = new XAuswahl
+        {
+            Typ = SelectionNotify,
+            Anfrager = anfrage->Anfrager,
+            Auswahl = anfrage->Auswahl,
+            Ziel = anfrage->Ziel,
+            // Aeltere Anfrager nennen keine Eigenschaft; dann gilt das Ziel (ICCCM 2.2).
+            Eigenschaft = anfrage->Eigenschaft == 0 ? anfrage->Ziel : anfrage->Eigenschaft,
+            Zeit = anfrage->Zeit,
+        };
+        if (anfrage->Ziel == _targets)
+        {
+            nuint* ziele = stackalloc nuint[] { _targets, Utf8, _textPlain };
+            X11.ChangeProperty(Display, anfrage->Anfrager, n.Auswahl.Eigenschaft, X11.XaAtom, 32,
+                X11.PropModeReplace, ziele, 3);
+        }
+        else if ((anfrage->Ziel == Utf8 || anfrage->Ziel == _textPlain) && _eigenerText is { } text)
+        {
+            byte[] utf8 = System.Text.Encoding.UTF8.GetBytes(text);
+            fixed (byte* p = utf8)
+                X11.ChangeProperty(Display, anfrage->Anfrager, n.Auswahl.Eigenschaft, anfrage->Ziel, 8,
+                    X11.PropModeReplace, p, LinuxText.KuerzeUtf8(utf8, MaxZwischenablage));
+        }
+        else n.Auswahl.Eigenschaft = 0;
+        X11.SendEvent(Display, anfrage->Anfrager, 0, 0, &n);
+        X11.Flush(Display);
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ internal sealed unsafe class X11Zeiger(nint display, nuint wurzel) : IDisposable
         int index = art >= 0 && (int)art < _standard.Length ? (int)art : 0;
         if (_standard[index] != 0) return _standard[index];
         nuint handle = 0;
-        if (art == CursorArt.Ohne) handle = Leer();
+        if (art == CursorArt.Verborgen) handle = Leer();
         else
         {
             foreach (string name in LinuxCursor.Namen(art))

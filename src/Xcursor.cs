@@ -83,4 +83,11 @@ internal static partial class Xcursor
     /// </summary>
     [LibraryImport(Bibliothek, EntryPoint = "XcursorLibraryLoadCursor")]
     internal static unsafe partial nuint LibraryLoadCursor(nint display, byte* name);
+
+    /// <summary>Lädt einen Zeiger des Themas nach Namen; 0, wenn das Thema ihn nicht kennt.</summary>
+    internal static unsafe nuint LibraryLoadCursor(nint display, string name)
+    {
+        fixed (byte* n = System.Text.Encoding.UTF8.GetBytes(name + "\0"))
+            return LibraryLoadCursor(display, n);
+    }
 }

@@ -53,6 +53,12 @@ internal static partial class Xkb
 	[LibraryImport(Bibliothek, EntryPoint = "xkb_state_update_mask")]
 	public static partial int StateUpdateMask(nint zustand, uint gedrueckt, uint verriegelt, uint gesperrt, uint gGruppe, uint vGruppe, uint gruppe);
 
+	/// <summary>
+	/// 1, wenn der benannte Modifikator in der Art (etwa <see cref="ModsEffektiv"/>) gilt, 0 wenn nicht, -1 für einen unbekannten Namen.
+	/// </summary>
+	[LibraryImport(Bibliothek, EntryPoint = "xkb_state_mod_name_is_active", StringMarshalling = StringMarshalling.Utf8)]
+	public static partial int StateModNameIsActive(nint zustand, string name, int art);
+
 	[LibraryImport(Bibliothek, EntryPoint = "xkb_state_key_get_one_sym")]
 	public static partial uint StateKeyGetOneSym(nint zustand, uint taste);
 
@@ -62,6 +68,12 @@ internal static partial class Xkb
 	/// </summary>
 	[LibraryImport(Bibliothek, EntryPoint = "xkb_state_key_get_utf8")]
 	public static unsafe partial int StateKeyGetUtf8(nint zustand, uint taste, byte* puffer, nuint groesse);
+
+	/// <summary>
+	/// Die Compose-Tabelle zum Gebietsschema; 0, wenn es keine gibt.
+	/// </summary>
+	[LibraryImport(Bibliothek, EntryPoint = "xkb_compose_table_new_from_locale", StringMarshalling = StringMarshalling.Utf8)]
+	public static partial nint ComposeTableNewFromLocale(nint kontext, string gebietsschema, int flags);
 
 	[LibraryImport(Bibliothek, EntryPoint = "xkb_compose_table_unref")]
 	public static partial void ComposeTableUnref(nint tabelle);

@@ -684,7 +684,7 @@ internal sealed class AtspiObjekte
                         // A negative character index, or an index past the end, gives an empty
                         // rectangle, which is then converted like any other extent.
                         int u = zeichen < 0 ? t.Length : AtspiUebersetzung.ZuUtf16(t, zeichen);
-                        var zeichenausdehnung = u < t.Length && (k.Muster & BarriereMuster.Text) != 0
+                        var zeichenausdehnung = u < t.Length && (k.Muster & AutomationMuster.Text) != 0
                             ? baum.ZeichenRechteck(k.Id, u) : default;
                         var (x, y, breite, höhe) = AtspiUebersetzung.Ausdehnung(zeichenausdehnung,
                             fenster.Skalierung(), art, fenster.Ursprung(), Elternrechteck(stand, k));
@@ -791,15 +791,16 @@ internal sealed class AtspiObjekte
                     {
                         var r = n.Leser();
                         string schnittstelle = r.String();
-                        // An unknown interface gives an empty dictionary rather than an error.
-                        var name = Namen(schnittstelle);
+                        // An unknown interface, or one the node does not offer, gives an empty
+                        // dictionary rather than an error: a name Eigenschaft cannot answer for the
+                        // node would leave a key with no value.
+                        var name = AtspiUebersetzung.Schnittstellen(k).Contains(schnittstelle)
+                            ? Namen(schnittstelle) : [];
                         var feld = w.BeginneFeld(8);
                         foreach (string eigenschaft in name)
                         {
                             w.Struktur();
                             w.String(eigenschaft);
-                            // Names that do not apply to this node leave a key with no value, so
-                            // Namen must list only names that Eigenschaft can answer for the node.
                             Eigenschaft(w, schnittstelle, eigenschaft, k, stand, wurzel);
                         }
                         w.BeendeFeld(feld);
@@ -834,7 +835,7 @@ internal sealed class AtspiObjekte
         BarriereStand stand, Barrierebaum baum)
     {
         if (n.Schnittstelle == "org.a11y.atspi.Table"
-            && (k.Muster & BarriereMuster.Tabelle) != 0)
+            && (k.Muster & AutomationMuster.Tabelle) != 0)
         {
             // Both values are used under these names throughout the method: spalten bounds the row
             // index and breite bounds the column index.
@@ -912,7 +913,7 @@ internal sealed class AtspiObjekte
                 {
                     var feld = w.BeginneFeld(4);
                     foreach (int gewaehlt in k.Gewaehlt)
-                        if (stand.Knoten(gewaehlt) is { Rolle: AutomationRolle.Dokument } zeile)
+                        if (stand.Knoten(gewaehlt) is { Rolle: AutomationRolle.Zeile } zeile)
                             w.Int32(zeile.PositionImSatz - 1);
                     w.BeendeFeld(feld);
                     bus.Antworte(n, "ai", w);
@@ -986,17 +987,16 @@ internal sealed class AtspiObjekte
         // Reached when the Table branch did not answer, for example when the node is not a table
         // or the method is unknown.
         if (n.Schnittstelle == "org.a11y.atspi.TableCell"
-            && (k.Muster & BarriereMuster.Tabellenzelle) != 0)
+            && (k.Muster & AutomationMuster.Tabellenzelle) != 0)
         {
             switch (n.Methode)
             {
                 case "GetRowColumnSpan":
-                    w.Bool(true);
                     w.Int32(k.Zeile);
                     w.Int32(k.Spalte);
                     w.Int32(1);
                     w.Int32(1);
-                    bus.Antworte(n, "biiii", w);
+                    bus.Antworte(n, "iiii", w);
                     return true;
                 case "GetColumnHeaderCells":
                 {
@@ -1025,7 +1025,7 @@ internal sealed class AtspiObjekte
     /// <summary>Ob die Zeile der Tabelle ausgewählt ist.</summary>
     private static bool ZeileGewaehlt(BarriereStand stand, BarriereKnoten tabelle, int zeile) =>
         BarriereTabelle.Zeile(stand, tabelle, zeile) is { } zeilenobjekt
-        && (zeilenobjekt.Zustand & UiZustand.Ausgewaehlt) != 0;
+        && (zeilenobjekt.Zustand & AutomationZustand.Gewaehlt) != 0;
 
     /// <summary>
     /// A null id is written as the null object, so the reply always has the (so) shape.
@@ -1141,23 +1141,23 @@ internal sealed class AtspiObjekte
                     case "NRows":
                         // Table properties are answered only on nodes with the table pattern. For
                         // other nodes the break leads to false.
-                        if ((k.Muster & BarriereMuster.Tabelle) == 0) break;
+                        if ((k.Muster & AutomationMuster.Tabelle) == 0) break;
                         w.VarianteInt32(k.ZeilenAnzahl);
                         return true;
                     case "NColumns":
-                        if ((k.Muster & BarriereMuster.Tabelle) == 0) break;
+                        if ((k.Muster & AutomationMuster.Tabelle) == 0) break;
                         w.VarianteInt32(k.SpaltenAnzahl);
                         return true;
                     case "NSelectedRows":
-                        if ((k.Muster & BarriereMuster.Tabelle) == 0) break;
+                        if ((k.Muster & AutomationMuster.Tabelle) == 0) break;
                         w.VarianteInt32(k.Gewaehlt.Length);
                         return true;
                     case "NSelectedColumns":
-                        if ((k.Muster & BarriereMuster.Tabelle) == 0) break;
+                        if ((k.Muster & AutomationMuster.Tabelle) == 0) break;
                         w.VarianteInt32(0);
                         return true;
                     case "Caption" or "Summary":
-                        if ((k.Muster & BarriereMuster.Tabelle) == 0) break;
+                        if ((k.Muster & AutomationMuster.Tabelle) == 0) break;
                         w.VarianteReferenz("", "/org/a11y/atspi/null");
                         return true;
                 }
@@ -1166,16 +1166,16 @@ internal sealed class AtspiObjekte
                 switch (name)
                 {
                     case "ColumnSpan" or "RowSpan":
-                        if ((k.Muster & BarriereMuster.Tabellenzelle) == 0) break;
+                        if ((k.Muster & AutomationMuster.Tabellenzelle) == 0) break;
                         w.VarianteInt32(1);
                         return true;
                     case "Position":
-                        if ((k.Muster & BarriereMuster.Tabellenzelle) == 0) break;
+                        if ((k.Muster & AutomationMuster.Tabellenzelle) == 0) break;
                         w.VarianteZweiInt32(k.Zeile, k.Spalte);
                         return true;
                     case "Table":
                         // Table is answered only if the grid node is still present in the state.
-                        if ((k.Muster & BarriereMuster.Tabellenzelle) != 0 && stand.Knoten(k.GitterId) is not null)
+                        if ((k.Muster & AutomationMuster.Tabellenzelle) != 0 && stand.Knoten(k.GitterId) is not null)
                         {
                             w.VarianteReferenz(Bus, AtspiUebersetzung.Pfad(k.GitterId));
                             return true;
@@ -1191,7 +1191,7 @@ internal sealed class AtspiObjekte
 
     /// <summary>Der Text des Knotens; bei einem Kennwortfeld leer.</summary>
     private static string Text(BarriereKnoten k) =>
-        k.Kennwort ? "" : (k.Muster & BarriereMuster.Text) != 0 ? k.Wert : k.Name;
+        k.Kennwort ? "" : (k.Muster & AutomationMuster.Text) != 0 ? k.Wert : k.Name;
 
     /// <summary>Der Ausschnitt zwischen zwei Unicode-Stellen, das Ende kann über das Ende hinaus
     /// stehen.</summary>

@@ -280,7 +280,7 @@ internal static class AtspiUebersetzung
     /// <summary>
     /// Die Aktionen, als Liste der Namen in der Folge der Nummern.
     /// </summary>
-    public static List<(string Name, BarriereAktion)> Aktionen(BarriereKnoten k)
+    public static List<(string Name, BarriereAktion Aktion)> Aktionen(BarriereKnoten k)
     {
         // The list order is the action index the bus uses; click, toggle, expand/collapse, select,
         // scroll into view, each only if its pattern is present.

@@ -1,6 +1,5 @@
 using System;
 using System.Net.Sockets;
-using Wellavik.UI.Hosts.Linux.Interop;
 
 namespace Wellavik.UI.Hosts.Linux.DBus
 {

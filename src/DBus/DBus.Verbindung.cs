@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Wellavik.UI;
-using Wellavik.UI.Hosts.Linux.Interop;
 
 namespace Wellavik.UI.Hosts.Linux.DBus
 {
@@ -72,7 +71,7 @@ namespace Wellavik.UI.Hosts.Linux.DBus
 
 		/// <summary>Verschickt einen Aufruf und merkt sich die Nummer für die Antwort.</summary>
 		public uint Rufe(string ziel,string pfad,string schnittstelle,string methode,string signatur,
-			DBusSchreiber rumpf,System.Action<DBusNachricht>antwort,
+			DBusSchreiber? rumpf=null,System.Action<DBusNachricht>? antwort=null,
 			System.ReadOnlySpan<int>deskriptoren=default)
 		{
 			// Descriptors handed in are owned here from now on; every path that sends nothing must
@@ -112,7 +111,7 @@ namespace Wellavik.UI.Hosts.Linux.DBus
 			return nr;
 		}
 
-		public void Antworte(DBusNachricht aufruf,string signatur,DBusSchreiber rumpf)
+		public void Antworte(DBusNachricht aufruf,string signatur,DBusSchreiber? rumpf=null)
 		{
 			if((aufruf.Flags&1)!=0)return;
 			Sende(new DBusNachricht{Art=DBusArt.Antwort,AntwortAuf=aufruf.Nummer,Ziel=aufruf.Absender,Signatur=signatur},rumpf);
@@ -126,7 +125,7 @@ namespace Wellavik.UI.Hosts.Linux.DBus
 			Sende(new DBusNachricht{Art=DBusArt.Fehler,AntwortAuf=aufruf.Nummer,Ziel=aufruf.Absender,Fehlername=name,Signatur="s"},_fehlerRumpf);
 		}
 
-		public void SendeSignal(string pfad,string schnittstelle,string name,string signatur,DBusSchreiber rumpf)
+		public void SendeSignal(string pfad,string schnittstelle,string name,string signatur="",DBusSchreiber? rumpf=null)
 		{
 			Sende(new DBusNachricht{Art=DBusArt.Signal,Pfad=pfad,Schnittstelle=schnittstelle,Methode=name,Signatur=signatur},rumpf);
 		}
@@ -188,6 +187,10 @@ namespace Wellavik.UI.Hosts.Linux.DBus
 				// its own copies.
 				if(haengt.Abstand==_gesendet)
 				{
+					// The chunk ends before the next message's attachment, so those descriptors go
+					// with their own message and not with this one.
+					foreach(var spaeter in _anhaenge)
+						if(spaeter.Abstand>_gesendet){if(spaeter.Abstand<_gesendet+daten.Length)daten=daten.Slice(0,(int)(spaeter.Abstand-_gesendet));break;}
 					int z=_strom.SendeMitDeskriptoren(daten,haengt.Fd);
 					if(z>0)
 					{

@@ -41,6 +41,7 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
     private const string WatcherRegel =
         "type='signal',sender='org.freedesktop.DBus',interface='org.freedesktop.DBus',member='NameOwnerChanged',arg0='org.kde.StatusNotifierWatcher'";
     private const int MenuItemTiefe = 32;
+    private const int MaxMeldeversuche = 100;
     private static readonly string[] SymbolNamen =
     {
         "Category", "Id", "Title", "Status", "WindowId", "IconName", "IconPixmap",
@@ -80,6 +81,12 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
 
     private void Frage()
     {
+        // Icons shown before the bus was ready take their names now.
+        foreach (var e in _symbole.Values)
+        {
+            Beantrage(e);
+        }
+
         // Die Antwort der Rundfrage trifft erst nach diesem Kommandoauftrag ein.
         _w.Leere();
         _w.String(WatcherRegel);
@@ -134,11 +141,20 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
         }
     }
 
-    private void Melde(Eintrag e)
+    private void Melde(Eintrag e, int versuche = MaxMeldeversuche)
     {
         _w.Leere();
         _w.String(e.Name);
-        _bus.Rufe(Watcher, WatcherPfad, Watcher, "RegisterStatusNotifierItem", "s", _w);
+        // A watcher that has just taken its name may not serve its object yet (status-notifier-watcher
+        // exports it only after a call of its own), so a refused registration is tried again.
+        _bus.Rufe(Watcher, WatcherPfad, Watcher, "RegisterStatusNotifierItem", "s", _w, antwort =>
+        {
+            if (antwort.Art == DBusArt.Fehler && versuche > 1 && _watcher && _symbole.ContainsValue(e))
+            {
+                System.Console.Error.WriteLine("DIENSTE-VERSUCH " + versuche);
+                Melde(e, versuche - 1);
+            }
+        });
     }
 
     // ------------------------------------------------------------------
@@ -165,16 +181,11 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
             e = new Eintrag($"{Element}-{_pid.ToString(CultureInfo.InvariantCulture)}-{_naechste++.ToString(CultureInfo.InvariantCulture)}");
             Uebernimm(e, symbol);
             _symbole[symbol] = e;
-
-            _w.Leere();
-            _w.String(e.Name);
-            // Kein Diebstahl, und keine Warteschlange bei vergebenem Namen.
-            _w.UInt32(4);
-            _bus.Rufe(Busdienst, BusPfad, Busdienst, "RequestName", "su", _w);
-
-            if (_watcher)
+            // Before Hello has been answered the connection is still authenticating, and a message
+            // sent now makes the daemon drop it; Frage requests the name once the bus is ready.
+            if (_bus.Name is not null)
             {
-                Melde(e);
+                Beantrage(e);
             }
             return;
         }
@@ -185,6 +196,11 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
         var neuerTipp = e.Tooltip != symbol.ToolTipText;
         var neuesMenue = e.Menu != symbol.Menu;
         Uebernimm(e, symbol);
+        // Not yet on the bus, nobody has seen the old state.
+        if (_bus.Name is null)
+        {
+            return;
+        }
 
         if (neuesBild)
         {
@@ -207,6 +223,20 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
         }
     }
 
+    private void Beantrage(Eintrag e)
+    {
+        _w.Leere();
+        _w.String(e.Name);
+        // Kein Diebstahl, und keine Warteschlange bei vergebenem Namen.
+        _w.UInt32(4);
+        _bus.Rufe(Busdienst, BusPfad, Busdienst, "RequestName", "su", _w);
+
+        if (_watcher)
+        {
+            Melde(e);
+        }
+    }
+
     private static void Uebernimm(Eintrag e, TrayIcon symbol)
     {
         if (e.Bild != symbol.Icon)
@@ -222,7 +252,7 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
     public void Entferne(TrayIcon symbol)
     {
         ArgumentNullException.ThrowIfNull(symbol);
-        if (!_symbole.Remove(symbol, out var e))
+        if (!_symbole.Remove(symbol, out var e) || _bus.Name is null)
         {
             return;
         }
@@ -297,6 +327,40 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
             }
         }
         return null;
+    }
+
+    /// <summary>Nimmt jeden Aufruf an die Verbindung an: Symbol und Menü bekommen ihn, alles andere einen Fehler.</summary>
+    private void Aufruf(DBusNachricht n)
+    {
+        try
+        {
+            if (Finde(n.Ziel) is not (var symbol, var e))
+            {
+                _bus.Fehler(n, "org.freedesktop.DBus.Error.UnknownObject", $"Kein Symbol unter {n.Ziel}.");
+                return;
+            }
+            var erwartet = Erwartet(n.Pfad ?? "", n.Schnittstelle ?? "", n.Methode ?? "");
+            if (erwartet is null)
+            {
+                _bus.Fehler(n, "org.freedesktop.DBus.Error.UnknownMethod", $"{n.Pfad} kennt {n.Schnittstelle}.{n.Methode} nicht.");
+                return;
+            }
+            if (erwartet != n.Signatur)
+            {
+                _bus.Fehler(n, "org.freedesktop.DBus.Error.InvalidArgs", $"{n.Methode} erwartet „{erwartet}“, bekam „{n.Signatur}“.");
+                return;
+            }
+            switch (n.Pfad)
+            {
+                case ElementPfad: Symbolaufruf(n, symbol, e); break;
+                case MenuePfad: Menueaufruf(n, e); break;
+                default: _bus.Fehler(n, "org.freedesktop.DBus.Error.UnknownObject", $"Kein Objekt unter {n.Pfad}."); break;
+            }
+        }
+        catch (DBusFormatException fehler)
+        {
+            _bus.Fehler(n, "org.freedesktop.DBus.Error.InvalidArgs", fehler.Message);
+        }
     }
 
     private static string? Erwartet(string pfad, string schnittstelle, string methode)

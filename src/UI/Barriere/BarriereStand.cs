@@ -1,0 +1,29 @@
+namespace Wellavik.UI.Hosts.Barriere;
+
+/// <summary>Eine Momentaufnahme des Baums eines Fensters.</summary>
+public sealed class BarriereStand
+{
+    private readonly Dictionary<int, BarriereKnoten> _knoten = new();
+
+    /// <param name="knoten">Alle Knoten, die Wurzel des Fensters zuerst.</param>
+    /// <param name="fokusId">Der Knoten mit dem Fokus, 0 = keiner.</param>
+    public BarriereStand(IEnumerable<BarriereKnoten> knoten, int fokusId = 0)
+    {
+        foreach (var k in knoten)
+        {
+            Wurzel ??= k;
+            _knoten[k.Id] = k;
+        }
+        Wurzel ??= new BarriereKnoten();
+        FokusId = fokusId;
+    }
+
+    /// <summary>Die Wurzel des Fensters.</summary>
+    public BarriereKnoten Wurzel { get; }
+
+    /// <summary>Der Knoten mit dem Fokus, 0 = keiner.</summary>
+    public int FokusId { get; }
+
+    /// <summary>Der Knoten zur Kennung, oder <c>null</c>.</summary>
+    public BarriereKnoten? Knoten(int id) => _knoten.GetValueOrDefault(id);
+}

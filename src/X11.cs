@@ -1,0 +1,44 @@
+using System.Runtime.InteropServices;
+
+namespace Wellavik.UI.Hosts.Linux;
+
+/// <summary>Der zweite Teil der Xlib-Bindung: Anzeige, Atome, Gebietsschema, Titel und die Konstanten der Fenster.</summary>
+internal static partial class X11
+{
+    /// <summary>Eingebaute Atome (Xatom.h).</summary>
+    public const nuint XaAtom = 4;
+    public const nuint XaCardinal = 6;
+
+    public const int ZPixmap = 2;
+    public const int PropModeReplace = 0;
+
+    /// <summary>Ereignisarten (X.h).</summary>
+    public const int DestroyNotify = 17;
+    public const int SelectionRequest = 30;
+    public const int SelectionNotify = 31;
+    public const int ClientMessage = 33;
+
+    /// <summary>Ereignismasken (X.h), mit denen Nachrichten an die Wurzel den Verwalter erreichen.</summary>
+    public const nint SubstructureNotifyMask = 1 << 19;
+    public const nint SubstructureRedirectMask = 1 << 20;
+
+    /// <summary>Öffnet die Anzeige; <see langword="null"/> nimmt <c>$DISPLAY</c>, 0 heißt: nicht erreichbar.</summary>
+    [LibraryImport(Bibliothek, EntryPoint = "XOpenDisplay", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint OpenDisplay(string? name);
+
+    /// <summary>Das Atom zum Namen; mit <paramref name="nurVorhandene"/> ungleich 0 wird keines angelegt (dann 0).</summary>
+    [LibraryImport(Bibliothek, EntryPoint = "XInternAtom", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nuint InternAtom(nint display, string name, int nurVorhandene);
+
+    /// <summary>Setzt die Modifikatoren der Eingabemethode (<c>XMODIFIERS</c>); 0, wenn Xlib sie ablehnt.</summary>
+    [LibraryImport(Bibliothek, EntryPoint = "XSetLocaleModifiers", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint SetLocaleModifiers(string modifikatoren);
+
+    /// <summary><c>setlocale</c> der libc; Kategorie 0 ist <c>LC_CTYPE</c>, ein leerer Name nimmt die Umgebung.</summary>
+    [LibraryImport("libc", EntryPoint = "setlocale", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial nint SetLocale(int kategorie, string gebietsschema);
+
+    /// <summary>Setzt <c>WM_NAME</c> für ältere Verwalter.</summary>
+    [LibraryImport(Bibliothek, EntryPoint = "XStoreName", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial int StoreName(nint display, nuint fenster, string name);
+}
