@@ -41,7 +41,7 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
     private const string WatcherRegel =
         "type='signal',sender='org.freedesktop.DBus',interface='org.freedesktop.DBus',member='NameOwnerChanged',arg0='org.kde.StatusNotifierWatcher'";
     private const int MenuItemTiefe = 32;
-    private const int MaxMeldeversuche = 100;
+    private const int MaxMeldeversuche = 10;
     private static readonly string[] SymbolNamen =
     {
         "Category", "Id", "Title", "Status", "WindowId", "IconName", "IconPixmap",
@@ -151,7 +151,6 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
         {
             if (antwort.Art == DBusArt.Fehler && versuche > 1 && _watcher && _symbole.ContainsValue(e))
             {
-                System.Console.Error.WriteLine("DIENSTE-VERSUCH " + versuche);
                 Melde(e, versuche - 1);
             }
         });
@@ -757,7 +756,7 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
         }
 
         // Die Kinder gehen als Varianten in den Antwortkörper.
-        var unter = w.BeginneFeld(8);
+        var unter = w.BeginneFeld(1);
         // At depth 0 the node is written with an empty child array.
         if (tiefe > 0)
         {

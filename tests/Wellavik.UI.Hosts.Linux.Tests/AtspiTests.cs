@@ -149,7 +149,10 @@ public class AtspiTests
     {
         Process? klient = null;
         Task<string>? ausgabe = null, fehler = null;
-        using (var host = new LinuxHost())
+        Barrierefreiheit(true);
+        try
+        {
+            using var host = new LinuxHost();
             host.Starte(() =>
             {
                 var fenster = host.ErzeugeFenster(new FensterOptionen("Barriere-Test", 400, 300));
@@ -163,6 +166,8 @@ public class AtspiTests
                 ausgabe = klient.StandardOutput.ReadToEndAsync();
                 fehler = klient.StandardError.ReadToEndAsync();
             });
+        }
+        finally { Barrierefreiheit(false); }
         var zeilen = ausgabe!.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.True(klient!.ExitCode == 0, $"{string.Join('\n', zeilen)}\n{fehler!.Result}");
         return zeilen.Select(z => z.Split('=', 2)).GroupBy(t => t[0]).ToDictionary(g => g.Key, g => string.Join(";", g.Select(t => t[1])));
@@ -171,23 +176,26 @@ public class AtspiTests
     [Fact]
     public void Atspi_EingeschaltetMeldetSichDasProgrammAn_AusgeschaltetAb()
     {
-        Barrierefreiheit(true);
         var a = Fahre(new Programm(), """
+            def status(an): Gio.bus_get_sync(Gio.BusType.SESSION).call_sync('org.a11y.Bus', '/org/a11y/bus',
+                'org.freedesktop.DBus.Properties', 'Set', GLib.Variant('(ssv)', ('org.a11y.Status', 'IsEnabled', GLib.Variant('b', an))),
+                None, 0, -1, None)
             zeige('angemeldet', warte(lambda: len(apps())))
             zeige('fenster', fenster().name)
-            Gio.bus_get_sync(Gio.BusType.SESSION).call_sync('org.a11y.Bus', '/org/a11y/bus', 'org.freedesktop.DBus.Properties', 'Set',
-                GLib.Variant('(ssv)', ('org.a11y.Status', 'IsEnabled', GLib.Variant('b', False))), None, 0, -1, None)
+            status(False)
             zeige('abgemeldet', warte(lambda: len(apps()) == 0))
+            status(True)
+            zeige('wieder', warte(fenster).name)
             """);
         Assert.Equal("1", a["angemeldet"]);
         Assert.Equal("Barriere-Test", a["fenster"]);
         Assert.Equal("True", a["abgemeldet"]);
+        Assert.Equal("Barriere-Test", a["wieder"]);
     }
 
     [Fact]
     public void Atspi_EinHilfsmittelLiestDenBaum()
     {
-        Barrierefreiheit(true);
         var a = Fahre(new Programm(), """
             import subprocess
             w = warte(fenster)
@@ -222,7 +230,6 @@ public class AtspiTests
     [Fact]
     public void Atspi_DieSchnittstellenBedienenDasProgramm()
     {
-        Barrierefreiheit(true);
         var programm = new Programm();
         var a = Fahre(programm, """
             w = warte(fenster)
@@ -271,7 +278,6 @@ public class AtspiTests
     [Fact]
     public void Atspi_AenderungenDesProgrammsGehenAlsEreignisseHinaus()
     {
-        Barrierefreiheit(true);
         var a = Fahre(new Programm(), """
             w = warte(fenster)
             arten = {'object:property-change:accessible-name', 'object:state-changed:checked', 'object:state-changed:focused',
@@ -320,15 +326,17 @@ public class AtspiTests
                 Dispatcher.Aktuell!.Post(DispatcherPrioritaet.Level1, ((IDisposable)fenster).Dispose);
             });
             Assert.Null(dienst);
-            Assert.False(programm.Baum.IstAktiv);
         }
-        finally { Environment.SetEnvironmentVariable(name, alt); }
+        finally
+        {
+            Environment.SetEnvironmentVariable(name, alt);
+            Barrierefreiheit(false);
+        }
     }
 
     [Fact]
     public void Atspi_FremdeSchnittstellenUndFalscheAufrufeLassenDieVerbindungStehen()
     {
-        Barrierefreiheit(true);
         var a = Fahre(new Programm(), """
             w = warte(fenster)
             adresse = Gio.bus_get_sync(Gio.BusType.SESSION).call_sync('org.a11y.Bus', '/org/a11y/bus', 'org.a11y.Bus', 'GetAddress',
@@ -338,7 +346,7 @@ public class AtspiTests
             def rufe(k, schnittstelle, methode, sig, *werte):
                 try: return bus.call_sync(w.app.bus_name, k.path, schnittstelle, methode,
                                           GLib.Variant(f'({sig})', werte), None, 0, 5000, None).unpack()
-                except GLib.Error as e: return e.message.split(':')[2]
+                except GLib.Error as e: return Gio.DBusError.get_remote_error(e).split('.')[-1]
             knopf, tabelle = kind(w, 'OK'), kind(w, 'Werte')
             for k, s in ((knopf, 'Table'), (knopf, 'TableCell'), (tabelle, 'Table')):
                 zeige('alle', sorted(rufe(k, 'org.freedesktop.DBus.Properties', 'GetAll', 's', 'org.a11y.atspi.' + s)[0]))

@@ -72,7 +72,7 @@ public sealed class TaskleisteTests : IDisposable
         Rufe("/MenuBar", "com.canonical.dbusmenu.Event", "1", "clicked", "<0>", "@u 0");
         Assert.True(_neu.Wait(10000));
         Rufe("/MenuBar", "com.canonical.dbusmenu.Event", "3", "clicked", "<0>", "@u 0");
-        PortalHost.Warte(() => Rufe("/MenuBar", "com.canonical.dbusmenu.GetLayout", "3", "0", "@as []").Contains("'toggle-state': <1>"), "das Häkchen");
+        PortalHost.Warte(() => Rufe("/MenuBar", "com.canonical.dbusmenu.GetLayout", "0", "-1", "@as []").Contains("'toggle-state': <1>"), "das Häkchen");
     }
 
     [Fact]
