@@ -7,14 +7,10 @@ public sealed class BarriereStand
 
     /// <param name="knoten">Alle Knoten, die Wurzel des Fensters zuerst.</param>
     /// <param name="fokusId">Der Knoten mit dem Fokus, 0 = keiner.</param>
-    public BarriereStand(IEnumerable<BarriereKnoten> knoten, int fokusId = 0)
+    public BarriereStand(IReadOnlyList<BarriereKnoten> knoten, int fokusId = 0)
     {
-        foreach (var k in knoten)
-        {
-            Wurzel ??= k;
-            _knoten[k.Id] = k;
-        }
-        Wurzel ??= new BarriereKnoten();
+        Wurzel = knoten[0];
+        foreach (var k in knoten) _knoten[k.Id] = k;
         FokusId = fokusId;
     }
 

@@ -1,3 +1,5 @@
+using Wellavik.UI.Automation;
+
 namespace Wellavik.UI.Hosts.Barriere;
 
 /// <summary>Bewegung in einer Tabelle eines Stands: Zeilen (Rolle Zeile, Stelle im Satz ab 1),
@@ -11,11 +13,11 @@ public static class BarriereTabelle
 
     /// <summary>Die Zeile mit der Nummer (ab 0).</summary>
     public static BarriereKnoten? Zeile(BarriereStand stand, BarriereKnoten tabelle, int zeile) =>
-        Suche(stand, tabelle, k => k.Rolle == Automation.AutomationRolle.Zeile && k.PositionImSatz == zeile + 1);
+        Suche(stand, tabelle, k => k.Rolle == AutomationRolle.Zeile && k.PositionImSatz == zeile + 1);
 
     /// <summary>Der Kopf der Spalte (ab 0).</summary>
     public static BarriereKnoten? KopfDerSpalte(BarriereStand stand, BarriereKnoten tabelle, int spalte) =>
-        Suche(stand, tabelle, k => k.Rolle == Automation.AutomationRolle.Spaltenkopf && k.PositionImSatz == spalte + 1);
+        Suche(stand, tabelle, k => k.Rolle == AutomationRolle.Spaltenkopf && k.PositionImSatz == spalte + 1);
 
     /// <summary>Der Kopf der Spalte einer Zelle.</summary>
     public static BarriereKnoten? Kopf(BarriereStand stand, BarriereKnoten zelle) =>
