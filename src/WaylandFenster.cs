@@ -361,6 +361,7 @@ public sealed class WaylandFenster : IHostAblage, IHostZiehen, IHostWindow, IDis
             {
                 Groesse = g;
                 Melde(FensterAenderungsArt.Groesse);
+                _angefordert = true;
             }
         }
         Wellavik.UI.Controls.WindowState vorher = WaylandZustand.ZustandAus(_maximiert, _vollbild);

@@ -32,7 +32,8 @@ public class X11EingabeTests
     {
         using var f = new X11EingabeFenster();
         f.Auf(() => f.Fenster.SetzeTexteingabe(new TexteingabeZustand(true, true, new Rect(5, 5, 1, 12))));
-        f.Xdotool("type aä");
+        // xdotool legt "ä" kurz auf eine freie Taste; die Pause hält die Belegung, bis das Fenster die Taste gelesen hat.
+        f.Xdotool("type --delay 150 aä");
         f.Xdotool("key Escape Return BackSpace ctrl+c");
         f.Xdotool("type z");
         var texte = f.Bis(l => l.Any(e => e.Text == "z")).Where(e => e.Art == EingabeArt.Text).Select(e => e.Text!);
@@ -48,10 +49,20 @@ public class X11EingabeTests
         using var dpi = new X11EingabeRessourcen("Xft.dpi: 144");
         using var f = new X11EingabeFenster();
         Assert.Equal(1.5, f.Fenster.Skalierung);
-        f.Xdotool($"mousemove --window {f.Id} 30 45 click 1 click 4 click 7 mousedown 3 mousemove --window {f.Id} 60 90 mouseup 3");
-        var l = f.Bis(l => l.Any(e => e.Art == EingabeArt.Zeigerlosgelassen && e.Knopf == ZeigerTasten.Rechts));
         var stelle = new Point(20, 30);
-        Assert.Contains(l, e => e.Art == EingabeArt.Zeigerbewegt && e.Lage == stelle && e.ZeigerArt == ZeigerArt.Gebunden);
+        // Schritt für Schritt: xdotool versetzt den Zeiger sofort, die Knöpfe aber über die Warteschlange des Servers.
+        f.Xdotool($"mousemove --window {f.Id} 30 45");
+        f.Bis(l => l.Any(e => e.Art == EingabeArt.Zeigerbewegt && e.Lage == stelle));
+        f.Xdotool("click 1 click 4 click 7 mousedown 3");
+        f.Bis(l => l.Any(e => e.Knopf == ZeigerTasten.Rechts));
+        f.Xdotool($"mousemove --window {f.Id} 60 90");
+        f.Bis(l => l.Any(e => e.Lage == new Point(40, 60)));
+        f.Xdotool("mouseup 3");
+        f.Bis(l => l.Any(e => e.Knopf == ZeigerTasten.Rechts && e.Art == EingabeArt.Zeigerlosgelassen));
+        f.Xdotool("mousemove 1000 700");
+        var l = f.Bis(l => l[^1].Art == EingabeArt.Zeigerverloren);
+        Assert.Equal(EingabeArt.Zeigerverloren, l[^1].Art);
+        Assert.Contains(l, e => e.Art == EingabeArt.Zeigerbewegt && e.Lage == stelle && e.ZeigerArt == ZeigerArt.Gebunden && e.Gehalten == ZeigerTasten.Keine);
         Assert.Contains(l, e => e.Art == EingabeArt.Zeigergedrueckt && e.Lage == stelle && e.Knopf == ZeigerTasten.Primaer && e.Gehalten == ZeigerTasten.Primaer);
         Assert.Contains(l, e => e.Art == EingabeArt.Zeigerlosgelassen && e.Knopf == ZeigerTasten.Primaer && e.Gehalten == ZeigerTasten.Keine);
         // Je Raste ein Radereignis (nur beim Drücken); 4 ist senkrecht nach oben, 7 waagrecht nach rechts.

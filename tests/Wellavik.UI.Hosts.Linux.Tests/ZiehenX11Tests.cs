@@ -32,7 +32,7 @@ public sealed class ZiehenX11Tests
                 if (e.Art == EingabeArt.Ablegen) ziel.AblageErgebnis = DragDropEffects.Move;
             };
         });
-        using var quelle = new XdndPeer("quelle", X11Lauf.Id(f));
+        using var quelle = new ZiehenXdndPeer("quelle", X11Lauf.Id(f));
         // Erst links hinein und wieder hinaus (drei Typen in der Nachricht), dann rechts ablegen (vier in der XdndTypeList).
         Assert.Equal("status 0 None", quelle.Zeile("status"));
         Assert.Equal("status 1 XdndActionMove", quelle.Zeile("status"));
@@ -56,7 +56,7 @@ public sealed class ZiehenX11Tests
     {
         using var lauf = new X11Lauf();
         var a = (X11Fenster)lauf.Oeffne("ZiehenX11 Quelle");
-        using var ziel = new XdndPeer("ziel", "0");
+        using var ziel = new ZiehenXdndPeer("ziel", "0");
         var lage = ziel.Zeile("bereit").Split(' ');
         X11Lauf.Rufe("xdotool", "mousemove", "--window", X11Lauf.Id(a), "20", "20", "mousedown", "1");
         X11Lauf.Warte(() => lauf.Eingaben(a).Any(e => e.Art == EingabeArt.Zeigergedrueckt));
@@ -118,7 +118,7 @@ public sealed class ZiehenX11Tests
 }
 
 /// <summary>Die Gegenseite mit python3-xlib: "quelle FENSTER" zieht auf das Fenster, "ziel 0" zeigt ein XDND-Ziel; Zeilen auf stdout.</summary>
-internal sealed class XdndPeer : IDisposable
+internal sealed class ZiehenXdndPeer : IDisposable
 {
     private const string Skript = """
         import sys, select, signal
@@ -184,7 +184,7 @@ internal sealed class XdndPeer : IDisposable
     private readonly Process _p;
     private readonly BlockingCollection<string> _zeilen = new();
 
-    public XdndPeer(string rolle, string fenster)
+    public ZiehenXdndPeer(string rolle, string fenster)
     {
         var start = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in new[] { "-c", Skript, rolle, fenster }) start.ArgumentList.Add(a);
