@@ -139,6 +139,7 @@ internal sealed class ZiehenWaylandLauf : IDisposable
                 Array.Fill(flaeche.Pixel, 0xFF808080u);
                 f.ZeigeBereiche([flaeche.Gesamt], flaeche);
             };
+            f.Geaendert += g => { if (g.Art == FensterAenderungsArt.Groesse) f.FordereBildAn(); };
             vorbereite?.Invoke(f);
             f.FordereBildAn();
             f.Zeige();
