@@ -380,7 +380,16 @@ internal sealed partial class WaylandVerbindung : ISchleifenQuelle, IDisposable
   public unsafe void SitzFaehigkeiten(uint faehigkeiten)
   {
     // Capability bits: 1 is pointer, 2 is keyboard, 4 is touch. A device that already exists is
-    // not created twice.
+    // not created twice. One whose capability is gone sends nothing more and is released (release
+    // exists from seat version 3); a returning capability gets a new object.
+    void Gib(ref nint geraet, uint freigabe)
+    {
+      if (_sitzVersion >= 3) { Wayland.SendeZerstoerend(geraet, freigabe); } else { Wayland.ProxyDestroy(geraet); }
+      geraet = 0;
+    }
+    if ((faehigkeiten & 1) == 0 && _zeiger != 0) { ZeigerVerlassen(); Gib(ref _zeiger, 1); }
+    if ((faehigkeiten & 2) == 0 && _tastatur != 0) { TastaturVerlassen(); Gib(ref _tastatur, 0); }
+    if ((faehigkeiten & 4) == 0 && _beruehrung != 0) { BeruehrungAbbruch(); Gib(ref _beruehrung, 0); }
     if ((faehigkeiten & 1) != 0 && _zeiger == 0)
     {
       WlArg[] a = [WlArg.Zeiger(0)]; _zeiger = Wayland.Sende(Sitz, 0, Kern.Pointer, a);

@@ -180,8 +180,8 @@ internal sealed partial class SniTaskleiste : ITaskleistendienst, IDisposable
             e = new Eintrag($"{Element}-{_pid.ToString(CultureInfo.InvariantCulture)}-{_naechste++.ToString(CultureInfo.InvariantCulture)}");
             Uebernimm(e, symbol);
             _symbole[symbol] = e;
-            // Before Hello has been answered the connection is still authenticating, and a message
-            // sent now makes the daemon drop it; Frage requests the name once the bus is ready.
+            // Before Hello has been answered the connection is still logging in, and the daemon does
+            // not take a message sent now as one; Frage requests the name once the bus is ready.
             if (_bus.Name is not null)
             {
                 Beantrage(e);

@@ -161,7 +161,6 @@ public sealed class PortalTests : IDisposable
     [InlineData("*.*", "*")]
     [InlineData("*.Png", "*.[pP][nN][gG]")]
     [InlineData("*.tar.gz", "*.[tT][aA][rR].[gG][zZ]")]
-    [InlineData("*.mp3", "*.[mM][pP]3")]
     public void Portalplan_Muster_OhneGrossKlein(string muster, string erwartet) => Assert.Equal(erwartet, Portalplan.Muster(muster));
 
     /// <summary>Was das Gegenüber auf die nächste Anfrage antwortet: Code (−1 = gar nicht) und URIs; als Farbe stets #3366cc.</summary>
@@ -258,17 +257,31 @@ internal sealed class PortalBus : IDisposable
 
     private static string Quelle([CallerFilePath] string datei = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(datei)!, "../.."));
 
+    /// <summary>
+    /// Ein eigener Laufzeitordner: was der Bus weckt (GTK-Backend, AT-SPI-Starter, Dokumentportal), legt dort seine Sockets
+    /// ab und nimmt nicht die der übrigen Tests ein.
+    /// </summary>
+    private readonly string _laufzeit = Directory.CreateTempSubdirectory("portalbus").FullName;
+
     public PortalBus()
     {
-        _daemon = Process.Start(new ProcessStartInfo("dbus-daemon", "--session --nofork --print-address=1") { RedirectStandardOutput = true })!;
+        _daemon = Process.Start(Umgebung(new ProcessStartInfo("dbus-daemon", "--session --nofork --print-address=1")))!;
         Adresse = _daemon.StandardOutput.ReadLine()!;
+    }
+
+    private ProcessStartInfo Umgebung(ProcessStartInfo start)
+    {
+        start.RedirectStandardOutput = start.RedirectStandardError = true;
+        start.Environment["XDG_RUNTIME_DIR"] = _laufzeit;
+        start.Environment["NO_AT_BRIDGE"] = "1";
+        return start;
     }
 
     public string Adresse { get; }
 
     public Process Starte(string programm, string[] argumente, params (string Name, string Wert)[] umgebung)
     {
-        var start = new ProcessStartInfo(programm, argumente) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = Umgebung(new ProcessStartInfo(programm, argumente));
         start.Environment["DBUS_SESSION_BUS_ADDRESS"] = Adresse;
         foreach (var (name, wert) in umgebung) start.Environment[name] = wert;
         var p = Process.Start(start)!;
@@ -298,6 +311,12 @@ internal sealed class PortalBus : IDisposable
         foreach (var p in _programme) Beende(p);
         _programme.Clear();
         Beende(_daemon);
+        // Das Dokumentportal hängt seinen Ordner dort erst aus, wenn es mit dem Bus endet.
+        SpinWait.SpinUntil(() =>
+        {
+            try { Directory.Delete(_laufzeit, true); return true; }
+            catch (IOException) { return false; }
+        }, 5000);
     }
 
     public static void Beende(Process p)

@@ -72,15 +72,17 @@ public sealed class WaylandFensterTests
     {
         using var lauf = new WaylandLauf();
         var f = lauf.Oeffne("WlZustand");
-        // Schwebend übernimmt sway die Größe, die das Fenster selbst wählt.
+        // Gekachelt meldet sway einem xdg_wm_base der Version 1 „maximiert“; schwebend nicht mehr.
+        Assert.Equal(WindowState.Maximized, lauf.Auf(() => f.Zustand));
+        Assert.True(lauf.Hat(f, FensterAenderungsArt.Maximiert));
         WaylandLauf.Sway("[title=\"WlZustand\"] floating enable");
+        X11Lauf.Warte(() => lauf.Hat(f, FensterAenderungsArt.Normal) && lauf.Auf(() => f.Zustand) == WindowState.Normal);
+        // Schwebend übernimmt sway die Größe, die das Fenster selbst wählt.
         lauf.Auf(() => f.SetzeGroesse(new Size(260, 170)));
         Assert.True(lauf.Hat(f, FensterAenderungsArt.Groesse));
         X11Lauf.Warte(() => WaylandLauf.Inhalt(WaylandLauf.Knoten("WlZustand")!) is (_, _, 260, 170));
         foreach (var (zustand, art) in new[]
         {
-            (WindowState.Maximized, FensterAenderungsArt.Maximiert),
-            (WindowState.Normal, FensterAenderungsArt.Normal),
             (WindowState.Fullscreen, FensterAenderungsArt.Vollbild),
             (WindowState.Normal, FensterAenderungsArt.Normal),
             (WindowState.Minimized, FensterAenderungsArt.Minimiert),
