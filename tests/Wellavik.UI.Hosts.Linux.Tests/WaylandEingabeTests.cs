@@ -18,8 +18,9 @@ public sealed class WaylandEingabeTests
     {
         using var lauf = new WaylandLauf();
         var f = lauf.Oeffne("WlTasten");
-        // Jeder wtype-Lauf bringt eine eigene virtuelle Tastatur und nimmt sie wieder mit; die Pause
-        // am Anfang läßt dem Host Zeit, sich die neue Tastatur zu holen.
+        // Jeder wtype-Lauf bringt eine eigene virtuelle Tastatur und nimmt sie wieder mit: der Sitz verliert die
+        // Fähigkeit und bekommt sie zurück, der Host braucht dann ein neues wl_keyboard. Die Pause am Anfang
+        // läßt ihm Zeit, es sich zu holen.
         X11Lauf.Rufe("wtype", "-s", "300", "aé");
         lauf.Bis(f, l => l.Count(e => e.Art == EingabeArt.Text) == 2);
         X11Lauf.Rufe("wtype", "-s", "300", "-M", "ctrl", "-k", "b", "-m", "ctrl", "-P", "c", "-s", "900", "-p", "c");
@@ -77,8 +78,8 @@ public sealed class WaylandEingabeTests
         Assert.Equal(("äb", 1), (k.Text, k.Marke));
         methode.Uebernimm("äbc");
         Assert.Equal("äbc", lauf.Bis(f, l => l.Any(e => e.Art == EingabeArt.Text)).Single(e => e.Art == EingabeArt.Text).Text);
-        // Abgeschaltet: die Methode wird deaktiviert.
-        lauf.Auf(() => f.SetzeTexteingabe(default));
+        // Ein Feld ohne Eingabemethode (etwa für Kennwörter): die Methode wird deaktiviert.
+        lauf.Auf(() => f.SetzeTexteingabe(new TexteingabeZustand(true, false, new Rect(5, 5, 1, 12))));
         X11Lauf.Warte(() => !methode.Aktiv);
     }
 
