@@ -37,6 +37,8 @@ internal sealed class LinuxSchleife : IDisposable
     private List<ISchleifenQuelle>? _zuEntfernen;
     private bool _inRunde;
     private int _warteFehler;
+    /// <summary>Die Bedingung aus <see cref="Laufe"/>: sagt sie schon Schluss, schläft die Runde nicht.</summary>
+    private System.Func<bool>? _weiter;
 
     public LinuxSchleife(ISystemWarten warten, System.Func<long>? uhr = null)
     {
@@ -82,6 +84,7 @@ internal sealed class LinuxSchleife : IDisposable
         System.ArgumentNullException.ThrowIfNull(dispatcher);
         System.ArgumentNullException.ThrowIfNull(weiter);
         _weckdienst ??= new Weckdienst(dispatcher, _warten.Wecke);
+        _weiter = weiter;
         while (weiter()) Runde(dispatcher);
     }
 
@@ -108,8 +111,9 @@ internal sealed class LinuxSchleife : IDisposable
     private void RundeInnen(Wellavik.UI.Threading.Dispatcher dispatcher)
     {
         var jetzt = _uhr();
-        // A timeout of -1 blocks until an event; 0 only polls.
-        int frist = dispatcher.Anzahl > 0 ? 0 : -1; // liegt Arbeit an: kein Schlaf in dieser Runde
+        // A timeout of -1 blocks until an event; 0 only polls. Dispatcher work may have ended the loop
+        // (closed the last window); then nothing need come to wake it.
+        int frist = dispatcher.Anzahl > 0 || _weiter?.Invoke() == false ? 0 : -1; // liegt Arbeit an oder ist Schluss: kein Schlaf in dieser Runde
         int n = _quellen.Count;
         _fds[0] = new PollFd { Fd = _warten.WeckFd, Events = PollFd.Lesbar }; // der Wecker unter den Quellen
         for (int i = 0; i < n; i++)

@@ -97,6 +97,24 @@ public sealed class WaylandFensterTests
         lauf.Auf(() => f.SetzeZustand(WindowState.Fullscreen));
         X11Lauf.Warte(() => lauf.Auf(() => f.Groesse) == new Size(1024, 768));
     }
+
+    [Fact]
+    public void Ganzzahlige_Skala_der_Ausgabe_wird_Skalierung_und_Pufferskala()
+    {
+        using var lauf = new WaylandLauf();
+        var f = lauf.Oeffne("WlSkala");
+        try
+        {
+            WaylandLauf.Sway("output", "HEADLESS-1", "scale", "2");
+            X11Lauf.Warte(() => lauf.Hat(f, FensterAenderungsArt.Skalierung) && lauf.Auf(() => f.Skalierung) == 2);
+            // Der Puffer hat doppelt so viele Pixel wie das Fenster Einheiten: der rote Pixel (7, 5) liegt in grims 8×6 für 4×3 Einheiten.
+            X11Lauf.Warte(() => WaylandLauf.Inhalt(WaylandLauf.Knoten("WlSkala")!) is var (x, y, _, _)
+                && WaylandLauf.Bild(x, y, 4, 3) is { Length: 8 * 6 * 3 } bild && bild[(5 * 8 + 7) * 3] == 0xFF && bild[(5 * 8 + 6) * 3] == 0x20);
+            lauf.Geleert();
+        }
+        finally { WaylandLauf.Sway("output", "HEADLESS-1", "scale", "1"); }
+        X11Lauf.Warte(() => lauf.Hat(f, FensterAenderungsArt.Skalierung) && lauf.Auf(() => f.Skalierung) == 1);
+    }
 }
 
 /// <summary>Ein LinuxHost auf eigenem Thread unter Wayland (sway aus tests/run.sh); seine Fenster malen in jedem Takt.</summary>
@@ -148,7 +166,8 @@ internal sealed class WaylandLauf : IDisposable
             f.BildTakt += _ =>
             {
                 Takte++;
-                var flaeche = new PixelFlaeche((int)f.Groesse.Width, (int)f.Groesse.Height);
+                var (breite, hoehe) = Plattformmass.InPixel(f.Groesse, f.Skalierung);
+                var flaeche = new PixelFlaeche(breite, hoehe);
                 Array.Fill(flaeche.Pixel, 0xFF2060A0u);
                 flaeche.Pixel[5 * flaeche.Breite + 7] = 0xFFFF0000u;
                 f.ZeigeBereiche([flaeche.Gesamt], flaeche);
@@ -202,8 +221,7 @@ internal sealed class WaylandLauf : IDisposable
         if (_thread.IsAlive)
         {
             try { Auf(() => { foreach (var f in _fenster.Append(_halter)) (f as IDisposable)?.Dispose(); }); }
-            // Schließt Arbeit des Dispatchers das letzte Fenster, wartet die Schleife noch auf ein Ereignis.
-            finally { _dispatcher!.Post(DispatcherPrioritaet.Level1, () => { }); _thread.Join(5000); }
+            finally { _thread.Join(5000); }
         }
         Host.Dispose();
         _umgebung.Dispose();

@@ -173,8 +173,7 @@ internal sealed class ZiehenWaylandLauf : IDisposable
         if (_thread.IsAlive)
         {
             try { Auf(() => { foreach (var f in _fenster.Append(_halter)) (f as IDisposable)?.Dispose(); }); }
-            // Schließt Arbeit des Dispatchers das letzte Fenster, wartet die Schleife noch auf ein Ereignis; sway sendet keines.
-            finally { _dispatcher!.Post(DispatcherPrioritaet.Level1, () => { }); _thread.Join(5000); }
+            finally { _thread.Join(5000); }
         }
         Host.Dispose();
         _umgebung.Dispose();
