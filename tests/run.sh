@@ -31,4 +31,5 @@ for _ in $(seq 100); do ls "$XDG_RUNTIME_DIR"/wayland-* >/dev/null 2>&1 && break
 export TEST_WAYLAND_DISPLAY=$(basename "$(ls "$XDG_RUNTIME_DIR"/wayland-* | grep -v lock | head -1)")
 export SWAYSOCK=$(ls "$XDG_RUNTIME_DIR"/sway-ipc.* 2>/dev/null | head -1)
 
+dotnet build beispiel --nologo -v q
 dotnet test tests/Wellavik.UI.Hosts.Linux.Tests "$@"

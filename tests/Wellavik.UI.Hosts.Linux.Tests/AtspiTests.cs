@@ -111,9 +111,9 @@ public class AtspiTests
     /// <summary>Schaltet <c>org.a11y.Status.IsEnabled</c> am Sitzungsbus (startet dabei at-spi-bus-launcher).</summary>
     private static void Barrierefreiheit(bool an)
     {
-        using var p = Process.Start("gdbus", ["call", "--session", "-d", "org.a11y.Bus", "-o", "/org/a11y/bus", "-m",
-            "org.freedesktop.DBus.Properties.Set", "org.a11y.Status", "IsEnabled", an ? "<true>" : "<false>"])!;
-        Assert.True(p.WaitForExit(20000) && p.ExitCode == 0, "gdbus IsEnabled");
+        var (code, ausgabe) = HostLauf.Programm("gdbus", "call", "--session", "-d", "org.a11y.Bus", "-o", "/org/a11y/bus", "-m",
+            "org.freedesktop.DBus.Properties.Set", "org.a11y.Status", "IsEnabled", an ? "<true>" : "<false>");
+        Assert.True(code == 0, "gdbus IsEnabled: " + ausgabe);
     }
 
     /// <summary>Vorspann der Hilfsmittel: warten, das Fenster unseres Prozesses suchen, Kinder nach Namen.</summary>
@@ -310,10 +310,9 @@ public class AtspiTests
     public void Atspi_OhneBrueckeOderSitzungsbusLaeuftDasProgrammOhneDienst(string name, string? wert)
     {
         Barrierefreiheit(true);
-        var alt = Environment.GetEnvironmentVariable(name);
-        Environment.SetEnvironmentVariable(name, wert);
         try
         {
+            using var _ = new SchleifeUmgebung((name, wert));
             var programm = new Programm();
             AtspiDienst? dienst = null;
             using var host = new LinuxHost();
@@ -327,11 +326,7 @@ public class AtspiTests
             });
             Assert.Null(dienst);
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable(name, alt);
-            Barrierefreiheit(false);
-        }
+        finally { Barrierefreiheit(false); }
     }
 
     [Fact]

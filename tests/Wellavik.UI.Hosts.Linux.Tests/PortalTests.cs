@@ -6,7 +6,6 @@ using Wellavik.UI.Hosts.Linux.Portal;
 using Wellavik.UI.Hosts.Plattform;
 using Wellavik.UI.Media;
 using Wellavik.UI.Raster;
-using Wellavik.UI.Threading;
 using Xunit;
 
 namespace Wellavik.UI.Hosts.Linux.Tests;
@@ -98,7 +97,7 @@ public sealed class PortalTests : IDisposable
         Assert.Equal(["PreparePrint", "Print"], protokoll.Select(p => (string)p["methode"]!));
         Assert.Equal("landscape", (string)protokoll[0]["seite"]!["Orientation"]!);
         Assert.Equal(7, (int)protokoll[1]["optionen"]!["token"]!);
-        var info = Programm("pdfinfo", "-f", "1", "-l", "2", Path.Combine(_ordner, "druck.pdf"));
+        var info = PortalHost.Rufe("pdfinfo", "-f", "1", "-l", "2", Path.Combine(_ordner, "druck.pdf"));
         Assert.Contains("Pages:           2", info);
         // A5 quer: 210 × 148 mm = 595,28 × 419,53 pt.
         Assert.Contains("Page    1 size:  595.276 x 419.528 pts", info);
@@ -120,8 +119,8 @@ public sealed class PortalTests : IDisposable
         _bus.Starte("/usr/libexec/xdg-desktop-portal", [],
             ("XDG_CURRENT_DESKTOP", "GNOME"), ("XDG_DESKTOP_PORTAL_DIR", portale));
         PortalHost.Warte(() => _bus.HatBesitzer("org.freedesktop.portal.Desktop"), "das Portal");
-        Programm("xsetroot", "-solid", "#3366cc");
-        Programm("xdotool", "mousemove", "1010", "750");
+        PortalHost.Rufe("xsetroot", "-solid", "#3366cc");
+        PortalHost.Rufe("xdotool", "mousemove", "1010", "750");
         using var host = new PortalHost(_bus.Adresse);
         var pipette = (IPipette)host.Fenster;
         Assert.True(host.Auf(() => pipette.KannWaehlen));
@@ -182,16 +181,6 @@ public sealed class PortalTests : IDisposable
         File.WriteAllText(skript, Gegenstelle);
         _bus.Starte("/usr/bin/python3", [skript, _ordner]);
         PortalHost.Warte(() => _bus.HatBesitzer("org.freedesktop.portal.Desktop"), "das Gegenüber");
-    }
-
-    internal static string Programm(string programm, params string[] argumente)
-    {
-        var start = new ProcessStartInfo(programm, argumente) { RedirectStandardOutput = true, RedirectStandardError = true };
-        using var p = Process.Start(start)!;
-        var aus = p.StandardOutput.ReadToEndAsync();
-        var fehler = p.StandardError.ReadToEnd();
-        Assert.True(p.WaitForExit(10000), programm);
-        return aus.Result + fehler;
     }
 
     /// <summary>
@@ -301,7 +290,7 @@ internal sealed class PortalBus : IDisposable
         lock (ausgabe) return ausgabe.ToString();
     }
 
-    public string Rufe(params string[] argumente) => PortalTests.Programm("gdbus", ["call", "--address", Adresse, .. argumente]);
+    public string Rufe(params string[] argumente) => PortalHost.Rufe("gdbus", ["call", "--address", Adresse, .. argumente]);
 
     public bool HatBesitzer(string name)
         => Rufe("-d", "org.freedesktop.DBus", "-o", "/org/freedesktop/DBus", "-m", "org.freedesktop.DBus.NameHasOwner", name).Contains("true");
@@ -327,75 +316,23 @@ internal sealed class PortalBus : IDisposable
 }
 
 /// <summary>Ein <see cref="LinuxHost"/> unter X11 auf eigenem Faden mit einem Fenster; Arbeit geht über seinen Dispatcher.</summary>
-internal sealed class PortalHost : IDisposable
+internal sealed class PortalHost : X11Lauf
 {
-    private readonly SchleifeUmgebung _umgebung;
-    private readonly Thread _faden;
-    private Dispatcher _dispatcher = null!;
-    private Exception? _fehler;
-
     /// <param name="bus">Der Sitzungsbus, oder <c>null</c> für keinen.</param>
-    /// <param name="anlauf">Läuft im Anwendungsstart nach dem Öffnen des Fensters.</param>
+    /// <param name="anlauf">Läuft im Anwendungsstart.</param>
     public PortalHost(string? bus, Action? anlauf = null)
+        : base(_ => anlauf?.Invoke(), ("NO_AT_BRIDGE", "1"), ("DBUS_SESSION_BUS_ADDRESS", bus))
     {
-        _umgebung = new SchleifeUmgebung(("WAYLAND_DISPLAY", null), ("WELLAVIK_UI_BACKEND", "x11"),
-            ("NO_AT_BRIDGE", "1"), ("DBUS_SESSION_BUS_ADDRESS", bus));
-        var bereit = new ManualResetEventSlim();
-        _faden = new Thread(() =>
-        {
-            try
-            {
-                using var host = new LinuxHost();
-                host.Starte(() =>
-                {
-                    _dispatcher = Dispatcher.Aktuell!;
-                    Fenster = host.ErzeugeFenster(new FensterOptionen("Portal", 160, 100));
-                    Fenster.Zeige();
-                    anlauf?.Invoke();
-                    bereit.Set();
-                });
-            }
-            catch (Exception e) { _fehler = e; }
-            bereit.Set();
-        }) { IsBackground = true };
-        _faden.Start();
-        Assert.True(bereit.Wait(10000), "Der Host ist nicht angelaufen.");
-        Assert.Null(_fehler);
+        Fenster = Oeffne("Portal", 160, 100);
         // Bis Hello beantwortet ist, hat die Verbindung keinen Namen und das Portal keine Anfragepfade.
         if (bus != null) Warte(() => Auf(() => Fensterportal.Bus?.Name != null), "den Sitzungsbus");
     }
 
-    public IHostWindow Fenster { get; private set; } = null!;
-
-    /// <summary>Führt die Arbeit auf dem Faden des Hosts aus und gibt ihr Ergebnis.</summary>
-    public T Auf<T>(Func<T> arbeit)
-    {
-        var ergebnis = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _dispatcher.Post(DispatcherPrioritaet.Level1, () =>
-        {
-            try { ergebnis.SetResult(arbeit()); }
-            catch (Exception e) { ergebnis.SetException(e); }
-        });
-        return Warte(ergebnis.Task);
-    }
+    public IHostWindow Fenster { get; }
 
     public static T Warte<T>(Task<T> aufgabe)
     {
         Assert.True(aufgabe.Wait(15000), "Keine Antwort.");
         return aufgabe.Result;
-    }
-
-    public static void Warte(Func<bool> bedingung, string was)
-        => Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(20); return bedingung(); }, 15000), "Gewartet auf " + was);
-
-    public void Dispose()
-    {
-        try
-        {
-            if (_faden.IsAlive) Auf(() => { ((IDisposable)Fenster).Dispose(); return 0; });
-            Assert.True(_faden.Join(10000), "Die Schleife endet nicht mit dem Fenster.");
-            Assert.Null(_fehler);
-        }
-        finally { _umgebung.Dispose(); }
     }
 }

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
@@ -11,7 +10,6 @@ using Wellavik.UI.Hosts.Linux;
 using Wellavik.UI.Hosts.Plattform;
 using Wellavik.UI.Media;
 using Wellavik.UI.Raster;
-using Wellavik.UI.Threading;
 using Xunit;
 
 namespace Wellavik.UI.Hosts.Linux.Tests;
@@ -119,41 +117,10 @@ public sealed class WaylandFensterTests
 
 /// <summary>Ein LinuxHost auf eigenem Thread unter Wayland (sway aus tests/run.sh); seine Fenster malen in jedem Takt.</summary>
 [SupportedOSPlatform("linux")]
-internal sealed class WaylandLauf : IDisposable
+internal sealed class WaylandLauf() : HostLauf(null,
+    [("WAYLAND_DISPLAY", Environment.GetEnvironmentVariable("TEST_WAYLAND_DISPLAY")), ("WELLAVIK_UI_BACKEND", "wayland")])
 {
-    private readonly Thread _thread;
-    private readonly TaskCompletionSource _bereit = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly ConcurrentQueue<(IHostWindow Fenster, object Was)> _meldungen = new();
-    private readonly List<IHostWindow> _fenster = new();
-    private readonly SchleifeUmgebung _umgebung;
-    private Dispatcher? _dispatcher;
-    private IHostWindow? _halter;
-
-    public LinuxHost Host { get; } = new();
-    public Exception? Fehler { get; private set; }
     public int Takte { get; private set; }
-
-    public WaylandLauf()
-    {
-        _umgebung = new SchleifeUmgebung(("WAYLAND_DISPLAY", Environment.GetEnvironmentVariable("TEST_WAYLAND_DISPLAY")),
-            ("WELLAVIK_UI_BACKEND", "wayland"));
-        _thread = new Thread(() =>
-        {
-            try
-            {
-                Host.Starte(() =>
-                {
-                    _dispatcher = Dispatcher.Aktuell;
-                    // Ein ungezeigtes Fenster hält die Schleife am Leben, bis der Test seines öffnet.
-                    _halter = Host.ErzeugeFenster(new FensterOptionen("WlHalter", 10, 10));
-                    _bereit.SetResult();
-                });
-            }
-            catch (Exception e) { Fehler = e; _bereit.TrySetException(e); }
-        }) { IsBackground = true };
-        _thread.Start();
-        Assert.True(_bereit.Task.Wait(20000), "Starte kam nicht in Gang");
-    }
 
     /// <summary>Öffnet ein Fenster, das in jedem Takt seine Fläche blau (ein Pixel rot) zeigt, und wartet, bis sway es führt.</summary>
     public WaylandFenster Oeffne(string titel, Action<WaylandFenster>? vorbereite = null)
@@ -161,8 +128,6 @@ internal sealed class WaylandLauf : IDisposable
         var f = Auf(() =>
         {
             var f = Assert.IsType<WaylandFenster>(Host.ErzeugeFenster(new FensterOptionen(titel, 200, 150)));
-            f.Geaendert += a => _meldungen.Enqueue((f, a.Art));
-            f.Eingabe += e => _meldungen.Enqueue((f, e));
             f.BildTakt += _ =>
             {
                 Takte++;
@@ -172,63 +137,18 @@ internal sealed class WaylandLauf : IDisposable
                 flaeche.Pixel[5 * flaeche.Breite + 7] = 0xFFFF0000u;
                 f.ZeigeBereiche([flaeche.Gesamt], flaeche);
             };
-            vorbereite?.Invoke(f);
-            f.Zeige();
-            _fenster.Add(f);
-            (_halter as IDisposable)?.Dispose();
-            _halter = null;
-            return f;
+            return Zeige(f, vorbereite);
         });
-        X11Lauf.Warte(() => Knoten(titel) is { } k && (bool)k["visible"]! && Inhalt(k) is var (_, _, b, h) && Auf(() => f.Groesse) == new Size(b, h));
+        Warte(() => Knoten(titel) is { } k && (bool)k["visible"]! && Inhalt(k) is var (_, _, b, h) && Auf(() => f.Groesse) == new Size(b, h));
         return f;
-    }
-
-    public bool Hat(IHostWindow f, FensterAenderungsArt art) => _meldungen.Any(m => m.Fenster == f && m.Was is FensterAenderungsArt a && a == art);
-    public List<EingabeEreignis> Eingaben(IHostWindow f) => _meldungen.Where(m => m.Fenster == f).Select(m => m.Was).OfType<EingabeEreignis>().ToList();
-    public void Geleert() => _meldungen.Clear();
-
-    /// <summary>Wartet, bis die Eingaben des Fensters die Bedingung erfüllen, und gibt sie zurück.</summary>
-    public List<EingabeEreignis> Bis(IHostWindow f, Func<List<EingabeEreignis>, bool> bedingung)
-    {
-        X11Lauf.Warte(() => bedingung(Eingaben(f)));
-        return Eingaben(f);
     }
 
     /// <summary>Die Verbindung des Hosts.</summary>
     public WaylandVerbindung Verbindung => (WaylandVerbindung)typeof(LinuxHost).GetField("_wayland",
         System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(Host)!;
 
-    /// <summary>Führt die Arbeit auf dem Thread des Hosts aus.</summary>
-    public T Auf<T>(Func<T> arbeit)
-    {
-        var fertig = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _dispatcher!.Post(DispatcherPrioritaet.Level1, () =>
-        {
-            try { fertig.SetResult(arbeit()); }
-            catch (Exception e) { fertig.SetException(e); }
-        });
-        Assert.True(fertig.Task.Wait(10000), "Der Host-Thread antwortet nicht");
-        return fertig.Task.Result;
-    }
-
-    public void Auf(Action arbeit) => Auf(() => { arbeit(); return 0; });
-
-    /// <summary>Ob Starte binnen der Frist zurückgekehrt ist.</summary>
-    public bool Ende(int ms) => _thread.Join(ms);
-
-    public void Dispose()
-    {
-        if (_thread.IsAlive)
-        {
-            try { Auf(() => { foreach (var f in _fenster.Append(_halter)) (f as IDisposable)?.Dispose(); }); }
-            finally { _thread.Join(5000); }
-        }
-        Host.Dispose();
-        _umgebung.Dispose();
-    }
-
     /// <summary>Ein Befehl an sway.</summary>
-    public static string Sway(params string[] befehl) => X11Lauf.Rufe("swaymsg", befehl);
+    public static string Sway(params string[] befehl) => Rufe("swaymsg", befehl);
 
     /// <summary>Das Fenster mit dem Titel im Baum von sway, oder null.</summary>
     public static JsonNode? Knoten(string titel)
@@ -236,7 +156,7 @@ internal sealed class WaylandLauf : IDisposable
         static JsonNode? Suche(JsonNode k, string titel) =>
             (string?)k["name"] == titel && k["app_id"] != null ? k
             : k["nodes"]!.AsArray().Concat(k["floating_nodes"]!.AsArray()).Select(n => Suche(n!, titel)).FirstOrDefault(n => n != null);
-        return Suche(JsonNode.Parse(X11Lauf.Rufe("swaymsg", "-r", "-t", "get_tree"))!, titel);
+        return Suche(JsonNode.Parse(Rufe("swaymsg", "-r", "-t", "get_tree"))!, titel);
     }
 
     /// <summary>Lage und Größe des Fensterinhalts im Layout.</summary>

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Wellavik.UI.Eingabe;
 using Wellavik.UI.Hosts.Plattform;
 using Wellavik.UI.Media;
-using Wellavik.UI.Threading;
 using Xunit;
 
 namespace Wellavik.UI.Hosts.Linux.Tests;
@@ -92,7 +91,7 @@ public class X11EingabeTests
     {
         using var f = new X11EingabeFenster();
         Assert.True(f.Auf(() => f.Fenster.SchreibeText("Grüße vom Host")));
-        var (code, ausgabe) = X11EingabeFenster.Programm("xclip", $"-selection clipboard -o -t {ziel}");
+        var (code, ausgabe) = X11EingabeFenster.Programm("xclip", "-selection", "clipboard", "-o", "-t", ziel);
         Assert.Equal(erwartet, code == 0 ? ausgabe : null);
     }
 
@@ -114,110 +113,37 @@ public class X11EingabeTests
     }
 }
 
-/// <summary>Ein Fenster von <see cref="LinuxHost"/> unter X11 auf eigenem Thread, samt seinen Eingaben.</summary>
-internal sealed class X11EingabeFenster : IDisposable
+/// <summary>Ein Fenster von <see cref="LinuxHost"/> unter X11 auf eigenem Thread, aktiviert, samt seinen Eingaben.</summary>
+internal sealed class X11EingabeFenster : X11Lauf
 {
-    private readonly SchleifeUmgebung _umgebung;
-    private readonly Thread _thread;
-    private readonly List<EingabeEreignis> _ereignisse = [];
-    private Dispatcher? _dispatcher;
-    private Exception? _fehler;
-
-    public X11Fenster Fenster { get; private set; } = null!;
-
-    public string Id => "0x" + Fenster.Fenster.ToString("x");
-
-    public X11EingabeFenster()
+    public X11EingabeFenster() : base(null, ("NO_AT_BRIDGE", "1"), ("DBUS_SESSION_BUS_ADDRESS", null), ("LC_ALL", "C.UTF-8"))
     {
-        _umgebung = new SchleifeUmgebung(("WAYLAND_DISPLAY", null), ("WELLAVIK_UI_BACKEND", "x11"), ("NO_AT_BRIDGE", "1"),
-            ("DBUS_SESSION_BUS_ADDRESS", null), ("LC_ALL", "C.UTF-8"));
-        var bereit = new ManualResetEventSlim();
-        _thread = new Thread(() =>
-        {
-            try
-            {
-                using var host = new LinuxHost();
-                host.Starte(() =>
-                {
-                    Fenster = (X11Fenster)host.ErzeugeFenster(new FensterOptionen("X11Eingabe", 200, 150));
-                    Fenster.Eingabe += e => { lock (_ereignisse) _ereignisse.Add(e); };
-                    Fenster.Zeige();
-                    _dispatcher = Dispatcher.Aktuell;
-                    bereit.Set();
-                });
-            }
-            catch (Exception e) { _fehler = e; }
-            bereit.Set();
-        }) { IsBackground = true };
-        _thread.Start();
-        Assert.True(bereit.Wait(10000));
-        Assert.Null(_fehler);
-        Warte(() => Programm("xwininfo", "-id " + Id).Ausgabe, a => a.Contains("IsViewable"));
+        Fenster = (X11Fenster)Oeffne("X11Eingabe", 200, 150);
         Xdotool($"windowactivate --sync {Id}");
     }
 
-    /// <summary>Führt die Arbeit auf dem Thread des Fensters aus und gibt ihr Ergebnis.</summary>
-    public T Auf<T>(Func<T> arbeit)
-    {
-        T ergebnis = default!;
-        Exception? fehler = null;
-        var fertig = new ManualResetEventSlim();
-        _dispatcher!.Post(DispatcherPrioritaet.Level1, () =>
-        {
-            try { ergebnis = arbeit(); } catch (Exception e) { fehler = e; }
-            fertig.Set();
-        });
-        Assert.True(fertig.Wait(10000), "Der Fensterthread antwortet nicht.");
-        if (fehler != null) throw new AggregateException(fehler);
-        return ergebnis;
-    }
+    public X11Fenster Fenster { get; }
 
-    public void Auf(Action arbeit) => Auf(() => { arbeit(); return 0; });
+    public new string Id => X11Lauf.Id(Fenster);
 
     /// <summary>Wartet, bis die bisher gemeldeten Eingaben die Bedingung erfüllen, und gibt sie.</summary>
-    public List<EingabeEreignis> Bis(Func<List<EingabeEreignis>, bool> bedingung) =>
-        Warte(() => { lock (_ereignisse) return _ereignisse.ToList(); }, bedingung);
+    public List<EingabeEreignis> Bis(Func<List<EingabeEreignis>, bool> bedingung) => Bis(Fenster, bedingung);
 
     public void Xdotool(string argumente)
     {
-        var (code, ausgabe) = Programm("xdotool", argumente);
+        var (code, ausgabe) = Programm("xdotool", argumente.Split(' '));
         Assert.True(code == 0, $"xdotool {argumente}: {ausgabe}");
     }
 
-    public static T Warte<T>(Func<T> lies, Func<T, bool> bedingung)
-    {
-        var ende = Environment.TickCount64 + 5000;
-        T wert;
-        while (!bedingung(wert = lies()) && Environment.TickCount64 < ende) Thread.Sleep(20);
-        return wert;
-    }
-
-    public static (int Code, string Ausgabe) Programm(string name, string argumente)
-    {
-        using var p = Process.Start(new ProcessStartInfo(name, argumente) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var ausgabe = p.StandardOutput.ReadToEndAsync();
-        var fehler = p.StandardError.ReadToEndAsync();
-        Assert.True(p.WaitForExit(10000), name + " hängt.");
-        return (p.ExitCode, p.ExitCode == 0 ? ausgabe.Result : ausgabe.Result + fehler.Result);
-    }
-
     /// <summary>Breite, Höhe, Brennpunkt und Zahl der deckenden Pixel des Zeigers, den der Server gerade zeigt (XFixes).</summary>
-    public static string Zeigerbild() => Programm("/usr/bin/python3", "-c \"from Xlib import display; d = display.Display(); d.xfixes_query_version(); "
-        + "b = d.xfixes_get_cursor_image(d.screen().root); print(b.width, b.height, b.xhot, b.yhot, sum(1 for p in b.cursor_image if p >> 24))\"").Ausgabe.Trim();
-
-    public void Dispose()
-    {
-        if (_dispatcher != null && _thread.IsAlive) Auf(() => Fenster.Dispose());
-        Assert.True(_thread.Join(10000), "Starte ist nicht zurückgekehrt.");
-        _umgebung.Dispose();
-        Assert.Null(_fehler);
-    }
+    public static string Zeigerbild() => Rufe("/usr/bin/python3", "-c", "from Xlib import display; d = display.Display(); d.xfixes_query_version(); "
+        + "b = d.xfixes_get_cursor_image(d.screen().root); print(b.width, b.height, b.xhot, b.yhot, sum(1 for p in b.cursor_image if p >> 24))").Trim();
 }
 
 /// <summary>Setzt X-Ressourcen (xrdb) für die Dauer eines Tests und stellt die alten danach wieder her.</summary>
 internal sealed class X11EingabeRessourcen : IDisposable
 {
-    private readonly string _alt = X11EingabeFenster.Programm("xrdb", "-query").Ausgabe;
+    private readonly string _alt = X11Lauf.Rufe("xrdb", "-query");
 
     public X11EingabeRessourcen(string ressourcen) => Lade("-merge", ressourcen);
 
@@ -231,7 +157,7 @@ internal sealed class X11EingabeRessourcen : IDisposable
 
     public void Dispose()
     {
-        if (_alt.Length == 0) X11EingabeFenster.Programm("xrdb", "-remove");
+        if (_alt.Length == 0) X11Lauf.Rufe("xrdb", "-remove");
         else Lade("-load", _alt);
     }
 }

@@ -44,32 +44,27 @@ public sealed class X11FensterTests
     [InlineData(true)]
     public void Fenster_zeigt_Titel_Groesse_und_die_Pixel_der_Flaeche(bool ohneShm)
     {
-        Environment.SetEnvironmentVariable("WELLAVIK_UI_X11_OHNE_SHM", ohneShm ? "1" : null);
-        try
+        using var lauf = new X11Lauf(null, ("WELLAVIK_UI_X11_OHNE_SHM", ohneShm ? "1" : null));
+        int takte = 0;
+        var f = lauf.Oeffne("Bild äö", 120, 80, fenster => fenster.BildTakt += _ =>
         {
-            using var lauf = new X11Lauf();
-            int takte = 0;
-            var f = lauf.Oeffne("Bild äö", 120, 80, fenster => fenster.BildTakt += _ =>
-            {
-                takte++;
-                var flaeche = new PixelFlaeche(120, 80);
-                Array.Fill(flaeche.Pixel, 0xFF2060A0u);
-                flaeche.Pixel[5 * 120 + 7] = 0xFFFF0000u;
-                fenster.ZeigeBereiche([flaeche.Gesamt], flaeche);
-            });
-            var id = X11Lauf.Id(f);
-            Assert.Contains("\"Bild äö\"", X11Lauf.Rufe("xprop", "-id", id, "_NET_WM_NAME"));
-            Assert.Contains("Width: 120", X11Lauf.Rufe("xwininfo", "-id", id));
-            Assert.Contains("Height: 80", X11Lauf.Rufe("xwininfo", "-id", id));
-            X11Lauf.Warte(() => X11Lauf.Pixel(id, 7, 5) == 0xFF0000 && X11Lauf.Pixel(id, 100, 70) == 0x2060A0);
-            Assert.Equal(!ohneShm, lauf.Auf(() => (bool)typeof(X11Fenster).GetField("_shmBild",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(f)!));
-            // FordereBildAn bringt den nächsten Takt.
-            int vorher = lauf.Auf(() => takte);
-            lauf.Auf(f.FordereBildAn);
-            X11Lauf.Warte(() => lauf.Auf(() => takte) > vorher);
-        }
-        finally { Environment.SetEnvironmentVariable("WELLAVIK_UI_X11_OHNE_SHM", null); }
+            takte++;
+            var flaeche = new PixelFlaeche(120, 80);
+            Array.Fill(flaeche.Pixel, 0xFF2060A0u);
+            flaeche.Pixel[5 * 120 + 7] = 0xFFFF0000u;
+            fenster.ZeigeBereiche([flaeche.Gesamt], flaeche);
+        });
+        var id = X11Lauf.Id(f);
+        Assert.Contains("\"Bild äö\"", X11Lauf.Rufe("xprop", "-id", id, "_NET_WM_NAME"));
+        Assert.Contains("Width: 120", X11Lauf.Rufe("xwininfo", "-id", id));
+        Assert.Contains("Height: 80", X11Lauf.Rufe("xwininfo", "-id", id));
+        X11Lauf.Warte(() => X11Lauf.Pixel(id, 7, 5) == 0xFF0000 && X11Lauf.Pixel(id, 100, 70) == 0x2060A0);
+        Assert.Equal(!ohneShm, lauf.Auf(() => (bool)typeof(X11Fenster).GetField("_shmBild",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(f)!));
+        // FordereBildAn bringt den nächsten Takt.
+        int vorher = lauf.Auf(() => takte);
+        lauf.Auf(f.FordereBildAn);
+        X11Lauf.Warte(() => lauf.Auf(() => takte) > vorher);
     }
 
     [Fact]
@@ -154,40 +149,31 @@ public sealed class X11FensterTests
     [Fact]
     public void Xft_dpi_144_gibt_den_Massstab_1_5()
     {
-        X11Lauf.Rufe("sh", "-c", "echo 'Xft.dpi: 144' | xrdb -nocpp -merge");
-        try
-        {
-            using var lauf = new X11Lauf();
-            var f = lauf.Oeffne("X11Dpi", 200, 100);
-            Assert.Equal(1.5, lauf.Auf(() => f.Skalierung));
-            var info = X11Lauf.Rufe("xwininfo", "-id", X11Lauf.Id(f));
-            Assert.Contains("Width: 300", info);
-            Assert.Contains("Height: 150", info);
-            // Zeigerstellen kommen in Einheiten an.
-            X11Lauf.Rufe("xdotool", "mousemove", "--window", X11Lauf.Id(f), "30", "60", "click", "1");
-            X11Lauf.Warte(() => lauf.Eingaben(f).Any(e => e.Art == EingabeArt.Zeigergedrueckt && e.Lage == new Point(20, 40)));
-        }
-        finally { X11Lauf.Rufe("xrdb", "-remove"); }
+        using var dpi = new X11EingabeRessourcen("Xft.dpi: 144");
+        using var lauf = new X11Lauf();
+        var f = lauf.Oeffne("X11Dpi", 200, 100);
+        Assert.Equal(1.5, lauf.Auf(() => f.Skalierung));
+        var info = X11Lauf.Rufe("xwininfo", "-id", X11Lauf.Id(f));
+        Assert.Contains("Width: 300", info);
+        Assert.Contains("Height: 150", info);
+        // Zeigerstellen kommen in Einheiten an.
+        X11Lauf.Rufe("xdotool", "mousemove", "--window", X11Lauf.Id(f), "30", "60", "click", "1");
+        X11Lauf.Warte(() => lauf.Eingaben(f).Any(e => e.Art == EingabeArt.Zeigergedrueckt && e.Lage == new Point(20, 40)));
     }
 
     [Fact]
     public void Eine_Groessenaenderung_liest_die_Darstellung_neu()
     {
-        Environment.SetEnvironmentVariable("GTK_THEME", null);
-        try
-        {
-            using var lauf = new X11Lauf();
-            var neu = new ConcurrentQueue<SystemDarstellung>();
-            lauf.Host.SystemDarstellungGeaendert += neu.Enqueue;
-            var f = lauf.Oeffne("X11Darstellung", 200, 150);
-            var vorher = lauf.Auf(lauf.Host.LeseSystemDarstellung);
-            Environment.SetEnvironmentVariable("GTK_THEME", "Adwaita:dark");
-            X11Lauf.Rufe("xdotool", "windowsize", X11Lauf.Id(f), "240", "160");
-            X11Lauf.Warte(() => !neu.IsEmpty);
-            Assert.NotEqual(vorher, Assert.Single(neu));
-            Assert.Equal(Assert.Single(neu), lauf.Auf(lauf.Host.LeseSystemDarstellung));
-        }
-        finally { Environment.SetEnvironmentVariable("GTK_THEME", null); }
+        using var lauf = new X11Lauf(null, ("GTK_THEME", null));
+        var neu = new ConcurrentQueue<SystemDarstellung>();
+        lauf.Host.SystemDarstellungGeaendert += neu.Enqueue;
+        var f = lauf.Oeffne("X11Darstellung", 200, 150);
+        var vorher = lauf.Auf(lauf.Host.LeseSystemDarstellung);
+        Environment.SetEnvironmentVariable("GTK_THEME", "Adwaita:dark");
+        X11Lauf.Rufe("xdotool", "windowsize", X11Lauf.Id(f), "240", "160");
+        X11Lauf.Warte(() => !neu.IsEmpty);
+        Assert.NotEqual(vorher, Assert.Single(neu));
+        Assert.Equal(Assert.Single(neu), lauf.Auf(lauf.Host.LeseSystemDarstellung));
     }
 
     // _NET_WM_STATE → Zustand: verborgen vor allem, Vollbild vor maximiert, eine Achse allein ist normal.
@@ -210,24 +196,29 @@ public sealed class X11FensterTests
         Assert.Equal(erwartet, LinuxMass.AusXftDpi(ressourcen));
 }
 
-/// <summary>Ein LinuxHost auf eigenem Thread unter X11; Arbeit an seinen Fenstern geht über seinen Dispatcher.</summary>
+/// <summary>
+/// Ein LinuxHost auf eigenem Thread unter der gegebenen Umgebung; Arbeit an seinen Fenstern geht über seinen Dispatcher.
+/// Dazu das Rufen von Programmen und das Warten, geteilt von allen Tests.
+/// </summary>
 [SupportedOSPlatform("linux")]
-internal sealed class X11Lauf : IDisposable
+internal abstract class HostLauf : IDisposable
 {
     private readonly Thread _thread;
     private readonly TaskCompletionSource _bereit = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly ConcurrentQueue<(IHostWindow Fenster, object Was)> _meldungen = new();
     private readonly List<IHostWindow> _fenster = new();
+    private readonly SchleifeUmgebung _umgebung;
     private Dispatcher? _dispatcher;
     private IHostWindow? _halter;
 
     public LinuxHost Host { get; } = new();
     public Exception? Fehler { get; private set; }
 
-    public X11Lauf(Action<LinuxHost>? start = null)
+    /// <param name="start">Läuft im Anwendungsstart.</param>
+    /// <param name="umgebung">Umgebungsvariablen für die Dauer des Laufs.</param>
+    protected HostLauf(Action<LinuxHost>? start, (string Name, string? Wert)[] umgebung)
     {
-        Environment.SetEnvironmentVariable("WAYLAND_DISPLAY", null);
-        Environment.SetEnvironmentVariable("WELLAVIK_UI_BACKEND", null);
+        _umgebung = new SchleifeUmgebung(umgebung);
         _thread = new Thread(() =>
         {
             try
@@ -237,7 +228,7 @@ internal sealed class X11Lauf : IDisposable
                     _dispatcher = Dispatcher.Aktuell;
                     start?.Invoke(Host);
                     // Ein ungezeigtes Fenster hält die Schleife am Leben, bis der Test seines öffnet.
-                    _halter = Host.ErzeugeFenster(new FensterOptionen("X11Halter", 10, 10));
+                    _halter = Host.ErzeugeFenster(new FensterOptionen("Halter", 10, 10));
                     _bereit.SetResult();
                 });
             }
@@ -247,28 +238,25 @@ internal sealed class X11Lauf : IDisposable
         Assert.True(_bereit.Task.Wait(20000), "Starte kam nicht in Gang");
     }
 
-    /// <summary>Öffnet ein Fenster und wartet, bis es auf dem Schirm ist.</summary>
-    public IHostWindow Oeffne(string titel, double breite = 160, double hoehe = 120, Action<IHostWindow>? vorbereite = null)
+    /// <summary>Auf dem Thread des Hosts: meldet, was das Fenster ändert und eingibt, bereitet es vor und zeigt es.</summary>
+    protected T Zeige<T>(T f, Action<T>? vorbereite) where T : IHostWindow
     {
-        var f = Auf(() =>
-        {
-            var f = Host.ErzeugeFenster(new FensterOptionen(titel, breite, hoehe));
-            f.Geaendert += a => _meldungen.Enqueue((f, a.Art));
-            f.Eingabe += e => _meldungen.Enqueue((f, e));
-            vorbereite?.Invoke(f);
-            f.Zeige();
-            _fenster.Add(f);
-            (_halter as IDisposable)?.Dispose();
-            _halter = null;
-            return f;
-        });
-        Warte(() => Rufe("xwininfo", "-id", Id(f)).Contains("IsViewable"));
+        f.Geaendert += a => _meldungen.Enqueue((f, a.Art));
+        f.Eingabe += e => _meldungen.Enqueue((f, e));
+        vorbereite?.Invoke(f);
+        f.Zeige();
+        _fenster.Add(f);
+        (_halter as IDisposable)?.Dispose();
+        _halter = null;
         return f;
     }
 
     public bool Hat(IHostWindow f, FensterAenderungsArt art) => _meldungen.Any(m => m.Fenster == f && m.Was is FensterAenderungsArt a && a == art);
     public List<EingabeEreignis> Eingaben(IHostWindow f) => _meldungen.Where(m => m.Fenster == f).Select(m => m.Was).OfType<EingabeEreignis>().ToList();
     public void Geleert() => _meldungen.Clear();
+
+    /// <summary>Wartet, bis die Eingaben des Fensters die Bedingung erfüllen, und gibt sie zurück.</summary>
+    public List<EingabeEreignis> Bis(IHostWindow f, Func<List<EingabeEreignis>, bool> bedingung) => Warte(() => Eingaben(f), bedingung);
 
     /// <summary>Führt die Arbeit auf dem Thread des Hosts aus.</summary>
     public T Auf<T>(Func<T> arbeit)
@@ -288,14 +276,63 @@ internal sealed class X11Lauf : IDisposable
     /// <summary>Ob Starte binnen der Frist zurückgekehrt ist.</summary>
     public bool Ende(int ms) => _thread.Join(ms);
 
+    /// <summary>Schließt die Fenster; damit muß Starte ohne Fehler enden.</summary>
     public void Dispose()
     {
-        if (_thread.IsAlive)
+        try
         {
-            try { Auf(() => { foreach (var f in _fenster.Append(_halter)) (f as IDisposable)?.Dispose(); }); }
-            finally { _thread.Join(5000); }
+            if (_thread.IsAlive) Auf(() => { foreach (var f in _fenster.Append(_halter)) (f as IDisposable)?.Dispose(); });
+            Assert.True(Ende(10000), "Starte endet nicht mit dem letzten Fenster");
+            Assert.Null(Fehler);
         }
-        Host.Dispose();
+        finally
+        {
+            Host.Dispose();
+            _umgebung.Dispose();
+        }
+    }
+
+    /// <summary>Ruft ein Programm und gibt seine Ausgabe zurück, endet es mit Fehler samt der Fehlerausgabe.</summary>
+    public static string Rufe(string programm, params string[] argumente) => Programm(programm, argumente).Ausgabe;
+
+    /// <summary>Ruft ein Programm: sein Rückgabewert und seine Ausgabe, endet es mit Fehler samt der Fehlerausgabe.</summary>
+    public static (int Code, string Ausgabe) Programm(string programm, params string[] argumente)
+    {
+        using var p = Process.Start(new ProcessStartInfo(programm, argumente) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var aus = p.StandardOutput.ReadToEndAsync();
+        var fehler = p.StandardError.ReadToEndAsync();
+        Assert.True(p.WaitForExit(20000), programm + " hängt");
+        return (p.ExitCode, p.ExitCode == 0 ? aus.Result : aus.Result + fehler.Result);
+    }
+
+    /// <summary>Liest, bis der Wert die Bedingung erfüllt (höchstens 15 s), und gibt ihn zurück.</summary>
+    public static T Warte<T>(Func<T> lies, Func<T, bool> bedingung, string was = "die Bedingung")
+    {
+        var ende = Environment.TickCount64 + 15000;
+        T wert;
+        while (!bedingung(wert = lies()))
+        {
+            Assert.True(Environment.TickCount64 < ende, "Gewartet auf " + was);
+            Thread.Sleep(20);
+        }
+        return wert;
+    }
+
+    /// <summary>Wartet, bis die Bedingung gilt (höchstens 15 s).</summary>
+    public static void Warte(Func<bool> bedingung, string was = "die Bedingung") => Warte(bedingung, b => b, was);
+}
+
+/// <summary>Ein LinuxHost auf eigenem Thread unter X11.</summary>
+[SupportedOSPlatform("linux")]
+internal class X11Lauf(Action<LinuxHost>? start = null, params (string Name, string? Wert)[] umgebung)
+    : HostLauf(start, [("WAYLAND_DISPLAY", null), ("WELLAVIK_UI_BACKEND", null), .. umgebung])
+{
+    /// <summary>Öffnet ein Fenster und wartet, bis es auf dem Schirm ist.</summary>
+    public IHostWindow Oeffne(string titel, double breite = 160, double hoehe = 120, Action<IHostWindow>? vorbereite = null)
+    {
+        var f = Auf(() => Zeige(Host.ErzeugeFenster(new FensterOptionen(titel, breite, hoehe)), vorbereite));
+        Warte(() => Rufe("xwininfo", "-id", Id(f)).Contains("IsViewable"));
+        return f;
     }
 
     public static string Id(IHostWindow f) => "0x" + ((X11Fenster)f).Fenster.ToString("x", CultureInfo.InvariantCulture);
@@ -305,28 +342,5 @@ internal sealed class X11Lauf : IDisposable
     {
         var rgb = Convert.FromHexString(Rufe("sh", "-c", $"import -window {id} -crop 1x1+{x}+{y} -depth 8 rgb:- | od -An -tx1 | tr -d ' \\n'"));
         return rgb.Length == 3 ? (uint)(rgb[0] << 16 | rgb[1] << 8 | rgb[2]) : 0xFFFFFFFF;
-    }
-
-    /// <summary>Ruft ein Programm und gibt seine Ausgabe zurück.</summary>
-    public static string Rufe(string programm, params string[] argumente)
-    {
-        var start = new ProcessStartInfo(programm) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in argumente) start.ArgumentList.Add(a);
-        using var p = Process.Start(start)!;
-        var aus = p.StandardOutput.ReadToEndAsync();
-        p.StandardError.ReadToEndAsync();
-        Assert.True(p.WaitForExit(10000), programm + " hängt");
-        return aus.Result;
-    }
-
-    /// <summary>Wartet, bis die Bedingung gilt (höchstens 5 s).</summary>
-    public static void Warte(Func<bool> bedingung, int ms = 5000)
-    {
-        var ende = Environment.TickCount64 + ms;
-        while (!bedingung())
-        {
-            Assert.True(Environment.TickCount64 < ende, "Zeit abgelaufen");
-            Thread.Sleep(20);
-        }
     }
 }
