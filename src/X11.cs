@@ -9,18 +9,18 @@ internal static partial class X11
     public const nuint XaAtom = 4;
     public const nuint XaCardinal = 6;
 
-    public const int ZPixmap = 2;
-    public const int PropModeReplace = 0;
+    public const int ZPixmap = XK.ZPixmap;
+    public const int PropModeReplace = XK.PropModeReplace;
 
-    /// <summary>Ereignisarten (X.h).</summary>
+    /// <summary>Ereignisarten (X.h), wie in <see cref="XK"/>.</summary>
     public const int DestroyNotify = 17;
-    public const int SelectionRequest = 30;
-    public const int SelectionNotify = 31;
-    public const int ClientMessage = 33;
+    public const int SelectionRequest = XK.SelectionRequest;
+    public const int SelectionNotify = XK.SelectionNotify;
+    public const int ClientMessage = XK.ClientMessage;
 
     /// <summary>Ereignismasken (X.h), mit denen Nachrichten an die Wurzel den Verwalter erreichen.</summary>
-    public const nint SubstructureNotifyMask = 1 << 19;
-    public const nint SubstructureRedirectMask = 1 << 20;
+    public const nint SubstructureNotifyMask = XK.SubstructureNotifyMask;
+    public const nint SubstructureRedirectMask = XK.SubstructureRedirectMask;
 
     /// <summary>Öffnet die Anzeige; <see langword="null"/> nimmt <c>$DISPLAY</c>, 0 heißt: nicht erreichbar.</summary>
     [LibraryImport(Bibliothek, EntryPoint = "XOpenDisplay", StringMarshalling = StringMarshalling.Utf8)]
