@@ -41,12 +41,12 @@ internal static unsafe partial class Libc
 
 
     /// <summary><c>MFD_CLOEXEC</c> als Schalter für <see cref="MemfdCreate"/>.</summary>
-    public const uint MFD_CLOEXEC = 1;
+    public const uint MFD_CLOEXEC = MfdCloexec;
 
 
 
     /// <summary><c>POLLIN</c>.</summary>
-    public const short PollIn = 1;
+    public const short PollIn = PollFd.Lesbar;
 
 
 
@@ -300,9 +300,12 @@ internal static unsafe partial class Libc
 
 
 
-    /// <summary><c>memfd_create(2)</c> mit einem Namen als Zeichenkette; der Fehlerzustand bleibt für <see cref="Marshal.GetLastPInvokeError"/>.</summary>
-    [LibraryImport(Bibliothek, EntryPoint = "memfd_create", SetLastError = true, StringMarshalling = StringMarshalling.Utf8)]
-    public static partial int MemfdCreate(string name, uint flags);
+    /// <summary><see cref="Memfd"/> mit einem Namen als Zeichenkette; der Fehlerzustand bleibt für <see cref="Marshal.GetLastPInvokeError"/>.</summary>
+    public static int MemfdCreate(string name, uint flags)
+    {
+        fixed (byte* n = System.Text.Encoding.UTF8.GetBytes(name + "\0"))
+            return Memfd(n, flags);
+    }
 
 
 
