@@ -182,15 +182,16 @@ namespace Wellavik.UI.Hosts.Linux.DBus
 		{
 			if(_anhaenge.TryPeek(out var haengt))
 			{
+				// The chunk is cut to end just before the next attachment that does not lie on the
+				// next byte, so its bytes and descriptors start a later send. For example, with 100
+				// sent, an attachment at 160 and 200 bytes given, 60 bytes go now.
+				foreach(var spaeter in _anhaenge)
+					if(spaeter.Abstand>_gesendet){if(spaeter.Abstand<_gesendet+daten.Length)daten=daten.Slice(0,(int)(spaeter.Abstand-_gesendet));break;}
 				// The attachment lies on the next byte, so the descriptors go with this chunk.
 				// After a successful send they are closed here, because the receiver then holds
 				// its own copies.
 				if(haengt.Abstand==_gesendet)
 				{
-					// The chunk ends before the next message's attachment, so those descriptors go
-					// with their own message and not with this one.
-					foreach(var spaeter in _anhaenge)
-						if(spaeter.Abstand>_gesendet){if(spaeter.Abstand<_gesendet+daten.Length)daten=daten.Slice(0,(int)(spaeter.Abstand-_gesendet));break;}
 					int z=_strom.SendeMitDeskriptoren(daten,haengt.Fd);
 					if(z>0)
 					{
@@ -200,11 +201,6 @@ namespace Wellavik.UI.Hosts.Linux.DBus
 					}
 					return z;
 				}
-				// Otherwise the chunk is cut to end just before the attachment, so its bytes start
-				// a later send. For example, with 100 sent, an attachment at 160 and 200 bytes
-				// given, 60 bytes go now.
-				if(haengt.Abstand<_gesendet+daten.Length)
-					daten=daten.Slice(0,(int)(haengt.Abstand-_gesendet));
 			}
 			int n=_strom.Sende(daten);
 			if(n>0)_gesendet+=n;
