@@ -39,6 +39,7 @@ internal static partial class X11
     public static partial nint SetLocale(int kategorie, string gebietsschema);
 
     /// <summary>Setzt <c>WM_NAME</c> für ältere Verwalter.</summary>
-    [LibraryImport(Bibliothek, EntryPoint = "XStoreName", StringMarshalling = StringMarshalling.Utf8)]
-    public static partial int StoreName(nint display, nuint fenster, string name);
+    /// <param name="name">Latin-1, mit abschließender Null.</param>
+    [LibraryImport(Bibliothek, EntryPoint = "XStoreName")]
+    public static partial int StoreName(nint display, nuint fenster, byte[] name);
 }

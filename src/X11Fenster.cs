@@ -375,8 +375,14 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         // A press counts as a repeat when the same code is already held; codes of 256 and above
         // have no slot and are never seen as repeats.
         var wiederholt = gedrueckt && t->Code < 256 && _gedrueckt[t->Code];
-        if (t->Code < 256) _gedrueckt[t->Code] = gedrueckt;
-        Gib(EingabeEreignis.Taste(gedrueckt, LinuxTasten.Taste(ks, hardware), mod, wiederholt, jetzt));
+        // Code 0 ist Text, den eine Eingabemethode zusammengesetzt hat: keine Taste, nur der Text.
+        if (t->Code != 0)
+        {
+            if (t->Code < 256) _gedrueckt[t->Code] = gedrueckt;
+            Gib(EingabeEreignis.Taste(gedrueckt, LinuxTasten.Taste(ks, hardware), mod, wiederholt, jetzt));
+        }
+        // Hat der Behandler das Fenster geschlossen, ist auch sein Eingabekontext fort.
+        if (_geschlossen) return;
 
         // Texteingabe nur beim Drücken und ohne Steuerung, Alt oder Mod.
         if (!gedrueckt || (mod & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Logo)) != 0)
@@ -491,8 +497,8 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         titel ??= "";
         // Überlange Titel werden gekürzt.
         titel = LinuxText.KuerzeZeichen(titel, 4096);
-        // WM_NAME für ältere Verwalter, _NET_WM_NAME in UTF-8.
-        X11.StoreName(_display, Fenster, titel);
+        // WM_NAME in Latin-1 für ältere Verwalter, _NET_WM_NAME in UTF-8.
+        X11.StoreName(_display, Fenster, System.Text.Encoding.Latin1.GetBytes(titel + "\0"));
         var utf8 = System.Text.Encoding.UTF8.GetBytes(titel);
         fixed (byte* p = utf8)
             X11.ChangeProperty(_display, Fenster, _v.NetWmName, _v.Utf8, 8, X11.PropModeReplace,

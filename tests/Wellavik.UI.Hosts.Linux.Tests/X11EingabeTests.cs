@@ -43,6 +43,33 @@ public class X11EingabeTests
     }
 
     [Fact]
+    public void X11Eingabe_Totetaste_GibtText_OhneTasteMitCode0()
+    {
+        using var f = new X11EingabeFenster();
+        try
+        {
+            X11Lauf.Rufe("setxkbmap", "de");
+            f.Auf(() => f.Fenster.SetzeTexteingabe(new TexteingabeZustand(true, true, new Rect(5, 5, 1, 12))));
+            // Die Eingabemethode reicht "é" als Tastendruck mit Code 0 weiter, der nie losgelassen wird.
+            f.Xdotool("key dead_acute e dead_acute e");
+            var l = f.Bis(l => l.Count(e => e.Text == "é") == 2);
+            Assert.DoesNotContain(l, e => e.Art == EingabeArt.Taste && (e.Key == Key.None || e.Wiederholt));
+        }
+        finally { X11Lauf.Rufe("setxkbmap", "us"); }
+    }
+
+    [Fact]
+    public void X11Eingabe_TasteSchliesstFenster_LaufEndetSauber()
+    {
+        using var f = new X11EingabeFenster();
+        f.Auf(() => f.Fenster.Eingabe += e => { if (e.Key == Key.Escape) f.Fenster.Dispose(); });
+        f.Xdotool("type a");
+        f.Bis(l => l.Any(e => e.Text == "a"));
+        f.Xdotool("key Escape");
+        Assert.True(f.Ende(10000), "Starte endet nicht mit dem Schließen durch die Taste");
+    }
+
+    [Fact]
     public void X11Eingabe_ZeigerKnoepfeRad_AnDerFensterstelle_Skaliert()
     {
         using var dpi = new X11EingabeRessourcen("Xft.dpi: 144");

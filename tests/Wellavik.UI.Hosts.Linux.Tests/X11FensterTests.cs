@@ -56,6 +56,7 @@ public sealed class X11FensterTests
         });
         var id = X11Lauf.Id(f);
         Assert.Contains("\"Bild äö\"", X11Lauf.Rufe("xprop", "-id", id, "_NET_WM_NAME"));
+        Assert.Contains("WM_NAME(STRING) = \"Bild äö\"", X11Lauf.Rufe("xprop", "-id", id, "WM_NAME"));
         Assert.Contains("Width: 120", X11Lauf.Rufe("xwininfo", "-id", id));
         Assert.Contains("Height: 80", X11Lauf.Rufe("xwininfo", "-id", id));
         X11Lauf.Warte(() => X11Lauf.Pixel(id, 7, 5) == 0xFF0000 && X11Lauf.Pixel(id, 100, 70) == 0x2060A0);
