@@ -43,7 +43,8 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
 
     private nint _bild;
     private int _bildB, _bildH;
-    private XShmSegment _segment;
+    /// <summary>Im festen Speicher: das Serverbild behält die Stelle des Abschnitts über alle Bilder hinweg.</summary>
+    private readonly XShmSegment[] _segment = GC.AllocateArray<XShmSegment>(1, pinned: true);
     private bool _shmBild;
     private bool _sichtbar, _geschlossen, _gesperrt, _angefordert;
     private int _pixelB, _pixelH;
@@ -182,7 +183,7 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         {
             // Über die Speicherstelle des Serverbildes selbst — kein Zeiger in den verwalteten Heap.
             Wellavik.UI.Hosts.Plattform.Pixelkopie.Kopiere(flaeche, r,
-                new Span<uint>((void*)_segment.Adresse, _bildB * _bildH), _bildB, _bildH, false);
+                new Span<uint>((void*)_segment[0].Adresse, _bildB * _bildH), _bildB, _bildH, false);
             X11.ShmPutImage(_display, Fenster, _gc, _bild, r.X, r.Y, r.X, r.Y,
                 (uint)r.Breite, (uint)r.Hoehe, 0);
         }
@@ -235,7 +236,7 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
             _v.ShmAus();
             return false;
         }
-        fixed (XShmSegment* s = &_segment)
+        fixed (XShmSegment* s = &_segment[0])
         {
             _bild = X11.ShmCreateImage(_display, _v.Visual, (uint)_v.Tiefe, X11.ZPixmap, 0, s, (uint)breite, (uint)hoehe);
             if (_bild == 0) return Rueckfall();
@@ -278,10 +279,10 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         {
             // Detach and Sync go before Shmdt so the server lets go of the segment before the
             // local mapping disappears.
-            fixed (XShmSegment* s = &_segment) X11.ShmDetach(_display, s);
+            fixed (XShmSegment* s = &_segment[0]) X11.ShmDetach(_display, s);
             X11.Sync(_display, 0);
-            Libc.Shmdt(_segment.Adresse);
-            _segment = default;
+            Libc.Shmdt(_segment[0].Adresse);
+            _segment[0] = default;
         }
         // The buffer belongs to the shared segment or to the caller's pixels, so the data pointer
         // is cleared to stop Free from releasing memory the image does not own.

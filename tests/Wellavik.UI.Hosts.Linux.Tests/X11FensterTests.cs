@@ -46,11 +46,12 @@ public sealed class X11FensterTests
     {
         using var lauf = new X11Lauf(null, ("WELLAVIK_UI_X11_OHNE_SHM", ohneShm ? "1" : null));
         int takte = 0;
+        uint farbe = 0xFF2060A0u;
         var f = lauf.Oeffne("Bild äö", 120, 80, fenster => fenster.BildTakt += _ =>
         {
             takte++;
             var flaeche = new PixelFlaeche(120, 80);
-            Array.Fill(flaeche.Pixel, 0xFF2060A0u);
+            Array.Fill(flaeche.Pixel, farbe);
             flaeche.Pixel[5 * 120 + 7] = 0xFFFF0000u;
             fenster.ZeigeBereiche([flaeche.Gesamt], flaeche);
         });
@@ -66,6 +67,12 @@ public sealed class X11FensterTests
         int vorher = lauf.Auf(() => takte);
         lauf.Auf(f.FordereBildAn);
         X11Lauf.Warte(() => lauf.Auf(() => takte) > vorher);
+        // Verdichtende GCs verschieben das Fenster zwischen zwei Bildern, neuer Müll liegt an der alten Stelle; das Bild kommt trotzdem an.
+        var muell = new List<long[]>();
+        for (int i = 0; i < 20; i++) { GC.Collect(2, GCCollectionMode.Forced, true, true); for (int j = 0; j < 20000; j++) muell.Add([-1, -1, -1, -1]); }
+        farbe = 0xFF40C020u;
+        lauf.Auf(f.FordereBildAn);
+        X11Lauf.Warte(() => X11Lauf.Pixel(id, 100, 70) == 0x40C020);
     }
 
     [Fact]
