@@ -652,6 +652,7 @@ public sealed class WaylandFenster : IHostAblage, IHostZiehen, IHostWindow, IDis
         _portal?.Dispose();
         _druck?.Dispose();
         _pipette?.Dispose();
+        SetzeBarriere(null);
         if (Folge.Aktiv)
         {
             Folge.Breche(Libc.Jetzt);

@@ -636,6 +636,9 @@ public sealed class X11Fenster : IHostAblage, IHostLage, IHostWindow, IDisposabl
         _portal?.Dispose();
         _druck?.Dispose();
         _pipette?.Dispose();
+        // Eine laufende Fahrt hinaus endet ohne Wirkung, ein Baum verlässt den Barrieredienst.
+        if (_hinaus is { } h) Beende(h, DragDropEffects.None, verlassen: true);
+        SetzeBarriere(null);
         GibBildFrei();
         if (_ic != 0) X11.DestroyIC(_ic);
         X11.FreeGC(_display, _gc);

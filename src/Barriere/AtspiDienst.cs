@@ -19,6 +19,8 @@ internal sealed class AtspiDienst : IDisposable
     private readonly DBusVerbindung _sitzung;
     private readonly Func<string, DBusVerbindung?> _verbinde;
     private readonly Action<DBusVerbindung>? _schliesse;
+    /// <summary>Die Sitzungsverbindung war schon angemeldet, also im Prozess geteilt: sie bleibt nach dem Dienst offen.</summary>
+    private readonly bool _geteilt;
 
     private DBusVerbindung? _a11y;
     private bool _eingeschaltet;
@@ -46,7 +48,8 @@ internal sealed class AtspiDienst : IDisposable
 
         // A shared session connection may already be registered, so Bereit will not fire again;
         // the status is queried right away instead.
-        if (sitzung.Name is not null) FrageStatus(); // im Prozess geteilt: die war schon vor uns da
+        _geteilt = sitzung.Name is not null;
+        if (_geteilt) FrageStatus(); // im Prozess geteilt: die war schon vor uns da
     }
 
     /// <summary>Ob gerade ein Hilfsmittel zusieht.</summary>
@@ -302,9 +305,12 @@ internal sealed class AtspiDienst : IDisposable
     {
         foreach (var (baum, empfaenger) in _empfaenger) baum.Ereignisse -= empfaenger;
         _empfaenger.Clear();
-        // The A11y bus is disconnected before the session connection is disposed.
+        // The A11y bus is disconnected before the session connection is let go; a shared one stays
+        // open for its other users.
         if (_a11y is { } bus) { _a11y = null; Trenne(bus); }
-        _sitzung.Dispose();
+        _sitzung.Bereit -= FrageStatus;
+        _sitzung.Signal -= Statussignal;
+        if (!_geteilt) _sitzung.Dispose();
         if (ReferenceEquals(Aktuell, this)) Aktuell = null;
     }
 }

@@ -144,8 +144,8 @@ public class AtspiTests
         """;
 
     /// <summary>Startet den Host mit dem Fenster des Programms und das Hilfsmittel; die Schleife läuft, bis es
-    /// fertig ist. Gibt dessen Zeilen <c>name=wert</c> zurück.</summary>
-    private static Dictionary<string, string> Fahre(Programm programm, string skript)
+    /// fertig ist. Gibt dessen Zeilen <c>name=wert</c> zurück. Ein zweites Fenster ohne Baum hält die Schleife, wenn das erste zugeht.</summary>
+    private static Dictionary<string, string> Fahre(Programm programm, string skript, bool zweites = false)
     {
         Process? klient = null;
         Task<string>? ausgabe = null, fehler = null;
@@ -158,10 +158,15 @@ public class AtspiTests
                 var fenster = host.ErzeugeFenster(new FensterOptionen("Barriere-Test", 400, 300));
                 fenster.Zeige();
                 ((IHostBarriere)fenster).SetzeBarriere(programm.Baum);
+                var weiteres = zweites ? host.ErzeugeFenster(new FensterOptionen("Ohne Baum", 100, 100)) : null;
                 var dispatcher = Dispatcher.Aktuell!;
                 klient = new Process { StartInfo = new("/usr/bin/python3") { RedirectStandardOutput = true, RedirectStandardError = true,
                     ArgumentList = { "-c", Vorspann + skript, Environment.ProcessId.ToString() } }, EnableRaisingEvents = true };
-                klient.Exited += (_, _) => dispatcher.Post(DispatcherPrioritaet.Level1, ((IDisposable)fenster).Dispose);
+                klient.Exited += (_, _) => dispatcher.Post(DispatcherPrioritaet.Level1, () =>
+                {
+                    ((IDisposable)fenster).Dispose();
+                    (weiteres as IDisposable)?.Dispose();
+                });
                 klient.Start();
                 ausgabe = klient.StandardOutput.ReadToEndAsync();
                 fehler = klient.StandardError.ReadToEndAsync();
@@ -302,6 +307,19 @@ public class AtspiTests
             "object:text-changed:insert|Eingabe|0|Neu",
             "object:children-changed:add|Farben|-1|"), a["ereignis"]);
         Assert.Equal("['Rot', 'Grün', 'Blau']", a["liste"]);
+    }
+
+    [Fact]
+    public void Atspi_EinGeschlossenesFensterVerlaesstDenBaum()
+    {
+        var a = Fahre(new Programm(), """
+            import subprocess
+            zeige('vorher', warte(fenster).name)
+            subprocess.run(['wmctrl', '-c', 'Barriere-Test'])
+            zeige('danach', warte(lambda: apps()[0].childCount == 0))
+            """, zweites: true);
+        Assert.Equal("Barriere-Test", a["vorher"]);
+        Assert.Equal("True", a["danach"]);
     }
 
     [Theory]

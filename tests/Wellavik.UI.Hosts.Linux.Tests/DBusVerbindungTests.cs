@@ -153,6 +153,31 @@ public sealed class DBusVerbindungTests : IDisposable
     }
 
     [Fact]
+    public void DBus_GeteilteSitzungBleibtNachDemAtspiDienstOffen()
+    {
+        // Schon angemeldet, wenn der Dienst sie bekommt: die Verbindung ist im Prozess geteilt.
+        var a = Verbinde();
+        var b = Verbinde();
+        var dienst = new Barriere.AtspiDienst(a, _ => null);
+        dienst.Dispose();
+        // Die Antwort zeigt, dass die Verbindung steht und der Bus ihre Match-Regel schon hat.
+        Assert.Equal(DBusArt.Antwort, Rufe(a, "org.freedesktop.DBus", "/org/freedesktop/DBus", "org.freedesktop.DBus", "GetId", "", null).Art);
+        // Ein Statussignal danach erreicht die Verbindung, aber nicht mehr den Dienst.
+        int signale = 0;
+        a.Signal += n => { if (n.Methode == "PropertiesChanged") signale++; };
+        var w = Text("org.a11y.Status");
+        var feld = w.BeginneFeld(8);
+        w.Struktur();
+        w.String("IsEnabled");
+        w.VarianteBool(true);
+        w.BeendeFeld(feld);
+        w.BeendeFeld(w.BeginneFeld(4));
+        b.SendeSignal("/org/a11y/bus", "org.freedesktop.DBus.Properties", "PropertiesChanged", "sa{sv}as", w);
+        Laufe(() => signale > 0);
+        Assert.False(dienst.Eingeschaltet);
+    }
+
+    [Fact]
     public void DBus_SchliesstEinmalUndVergisstOffeneAufrufe()
     {
         var a = Verbinde();
