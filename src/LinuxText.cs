@@ -42,7 +42,7 @@ internal static class LinuxText
 		return text[..schnitt];
 	}
 
-	public static string? BegrenzeName(string? name) => KuerzeZeichen(name!, MaxName);
+	public static string? BegrenzeName(string? name) => name is null ? null : KuerzeZeichen(name, MaxName);
 
 	// Tastentext bzw. Clipboard in eine Zeichenkette: erst mit dem Stackpuffer,
 	// bei gemeldetem Bedarf einmal mit einem grösseren.

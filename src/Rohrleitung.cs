@@ -26,12 +26,14 @@ internal static class Rohrleitung
 			// an error.
 			if (antwort == Unterbrochen) continue;
 			if (antwort == 0) return null;
-			if (antwort < 0) break;
+			// Ein Fehler mitten im Lesen ist kein Ende: nichts zurück statt der halben Bytes.
+			if (antwort < 0) return null;
 			// Voller Puffer: verdoppeln, höchstens bis max.
 			if (schon == puffer.Length) Array.Resize(ref puffer, (int)Math.Min((long)puffer.Length * 2, max));
 			var teil = lese(puffer.AsSpan(schon));
 			if (teil > 0) schon += teil;
-			else if (teil != Unterbrochen) break;
+			else if (teil == 0) break;
+			else if (teil != Unterbrochen) return null;
 		}
 		Array.Resize(ref puffer, schon);
 		return puffer;

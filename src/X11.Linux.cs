@@ -339,7 +339,7 @@ internal static class X11Zustand
 	}
 
 	/// <summary>
-	/// Die <c>_NET_WM_STATE</c>-Aenderungen (Atom, hinzufuegen), die den Fenstererscheinungszustand setzen:
+	/// Die <c>_NET_WM_STATE</c>-Aenderungen (Aktion 0 entfernen/1 hinzufuegen, Vollbild statt der beiden Maximal-Atome), die den Fenstererscheinungszustand setzen:
 	/// der Maximale Zustand, Vollbild, Normalgroesse, sonst keine.
 	/// </summary>
 	public static System.ValueTuple<int, bool>[] Nachrichten(WindowState zustand) => zustand switch

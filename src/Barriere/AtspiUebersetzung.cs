@@ -478,12 +478,15 @@ internal static class AtspiUebersetzung
                 if ((e.Eigenschaften & BarriereEigenschaft.Hilfetext) != 0)
                     ziel.Add((e.Id, Ereignis, "PropertyChange", "accessible-description",
                         0, 0, knoten.Hilfetext));
-                // A mixed toggle reports "indeterminate" with 1; otherwise "checked" with 1 unless
-                // the state is Aus.
+                // A toggle always sends both "checked" (1 when Ein) and "indeterminate" (1 when
+                // Gemischt), so a change into or out of the mixed state clears the other flag.
                 if ((e.Eigenschaften & BarriereEigenschaft.Umschaltzustand) != 0)
-                    ziel.Add((e.Id, Ereignis, "StateChanged",
-                        knoten.Umschaltzustand == ToggleState.Gemischt ? "indeterminate" : "checked",
-                        knoten.Umschaltzustand != ToggleState.Aus ? 1 : 0, 0, null));
+                {
+                    ziel.Add((e.Id, Ereignis, "StateChanged", "checked",
+                        knoten.Umschaltzustand == ToggleState.Ein ? 1 : 0, 0, null));
+                    ziel.Add((e.Id, Ereignis, "StateChanged", "indeterminate",
+                        knoten.Umschaltzustand == ToggleState.Gemischt ? 1 : 0, 0, null));
+                }
                 if ((e.Eigenschaften & BarriereEigenschaft.Offen) != 0)
                     ziel.Add((e.Id, Ereignis, "StateChanged", "expanded",
                         knoten.Klappzustand == ExpandCollapseState.Ausgeklappt ? 1 : 0,

@@ -82,8 +82,8 @@ internal sealed class PortalDruck : Dienste.IDruckdienst, IDisposable
             pdf = puffer.ToArray();
         }
 
-        // From here on the descriptor belongs to Frage. It closes it on early cancellation or
-        // hands it to the bus together with the call.
+        // From here on the descriptor belongs to Frage. It closes it when the call is not sent
+        // (early cancellation, unreachable portal) or hands it to the bus together with the call.
         var fd = _ablage(pdf);
 
         var druck = await Frage("Print", "ssha{sv}", (w, token) =>
@@ -115,9 +115,15 @@ internal sealed class PortalDruck : Dienste.IDruckdienst, IDisposable
             return Task.FromCanceled<DBusNachricht>(abbruch);
         }
 
-        // The MaxOffen limit and a missing bus name are both reported as an unreachable portal.
+        // The MaxOffen limit and a missing bus name are both reported as an unreachable portal;
+        // the descriptor that is not sent is closed here as well.
         if (_bus.Geschlossen || _bus.Name is not { } name || _offen.Count >= MaxOffen)
         {
+            if (fd is { } ungesandt)
+            {
+                _bus.SchliesseDeskriptor(ungesandt);
+            }
+
             return Task.FromException<DBusNachricht>(
                 new InvalidOperationException("Das Druckportal ist nicht erreichbar."));
         }

@@ -36,6 +36,8 @@ public class DarstellungTests
             using var host = new LinuxHost();
             Assert.Equal(new SystemDarstellung(Color.FromRgb(r, g, b), dunkel, kontrast, schrift, null, bewegungVerringert),
                 host.LeseSystemDarstellung());
+            // Ohne Namen bleibt die Begrenzung ohne Namen.
+            Assert.Null(LinuxText.BegrenzeName(null));
         }
         finally { Directory.Delete(konfig, true); }
     }
