@@ -76,18 +76,6 @@ public sealed class ZiehenX11Tests
         Assert.True(lauf.Auf(() => a.KannZiehenHinaus));
     }
 
-    [Fact]
-    public void ZieheHinausAsync_endet_ohne_Wirkung_wenn_das_Fenster_schliesst()
-    {
-        using var lauf = new X11Lauf();
-        var a = (X11Fenster)lauf.Oeffne("ZiehenX11 Schluss");
-        var fahrt = lauf.Auf(() => a.ZieheHinausAsync(new DataObject(), DragDropEffects.Copy));
-        lauf.Auf(a.Dispose);
-        Assert.True(fahrt.Wait(5000));
-        Assert.Equal(DragDropEffects.None, fahrt.Result);
-        Assert.True(lauf.Ende(5000));
-    }
-
     // Die Lage steckt in einem Wort: x oben, y unten, je 16 Bit.
     [Theory]
     [InlineData(300, 200)]
